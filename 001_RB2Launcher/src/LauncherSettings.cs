@@ -1,0 +1,28 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using RB2Launcher;
+
+namespace RB2Launcher
+{
+    /// <summary>Persistent launcher settings.</summary>
+    public sealed class LauncherSettings
+    {
+        public int DisplayIndex { get; set; }
+        public bool DiagnosticLog { get; set; }
+        /// <summary>
+        /// Defaults apply when a saved file omits the property, giving borderless 1920x1080 output
+        /// with vertical sync on.
+        /// </summary>
+        public LauncherDisplayMode DisplayMode { get; set; } = LauncherDisplayMode.Borderless;
+        public uint WindowWidth { get; set; } = 1920;
+        public uint WindowHeight { get; set; } = 1080;
+        public uint InternalWidth { get; set; } = 1920;
+        public uint InternalHeight { get; set; } = 1080;
+        public bool VSync { get; set; } = true;
+        /// <summary>
+        /// Msaa defaults to 1, a single sample per pixel.
+        /// </summary>
+        public uint Msaa { get; set; } = 1;
+
+    }
+}

@@ -1,0 +1,176 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using RB2ModCore;
+
+namespace RB2ModManager
+{
+    public sealed partial class MainWindow : Window
+    {
+        private sealed class ReplaceBoxToggle
+        {
+            public Avalonia.Controls.CheckBox box;
+            public UnitRow row;
+
+            internal void OnCheckedChanged(object? b, RoutedEventArgs c)
+            {
+                // The updating flag stops re-entry: unchecking overlapping boxes below raises
+                // their own CheckedChanged, which would otherwise run this handler again for each
+                // one.
+                if (row.picker.updating) return;
+                row.picker.updating = true;
+                // Checking a box unchecks every other box whose unit shares a key with this row's
+                // unit, so two chosen units never claim the same key. Unchecking clears nothing.
+                if (box.IsChecked == true)
+                    foreach (var p in row.picker.boxes.Where(Overlaps))
+                        p.Item2.IsChecked = false;
+                row.picker.updating = false;
+                // Called once after the flag is cleared, so a single click gives one selection
+                // update however many boxes were changed.
+                row.picker.OnSelectionChanged();
+            }
+
+            /// <summary>
+            /// Compared by reference so the row's own box is never counted as an overlap with
+            /// itself.
+            /// </summary>
+            internal bool Overlaps((ReplaceUnit, Avalonia.Controls.CheckBox) b) =>
+                (object)b.Item2 != (object)box && b.Item1.Keys.Intersect(row.unit.Keys).Any();
+        }
+
+        private sealed class NameFilter
+        {
+            public string old;
+
+            internal bool MatchesUnit(ReplaceUnit u) => u.Name.Equals(old, StringComparison.OrdinalIgnoreCase);
+
+            internal bool MatchesMod(ReplaceMod m) => m.Name.Equals(old, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private sealed class WebImageRequest
+        {
+            public MainWindow owner;
+
+            public string url;
+
+            public int decodeWidth;
+
+            public Avalonia.Controls.Image image;
+
+            internal async Task Load()
+            {
+                try
+                {
+                    byte[] data = await owner.banana.Image(url);
+                    Bitmap b;
+                    // A positive decodeWidth decodes a downscaled bitmap; zero or less decodes it
+                    // at full size.
+                    using (var stream = new MemoryStream(data)) b = decodeWidth > 0 ? Bitmap.DecodeToWidth(stream, decodeWidth) : new Bitmap(stream);
+                    // The decoded bitmap is cached by URL. On any failure null is cached for that
+                    // URL.
+                    owner.webImages[url] = b;
+                    image.Source = b;
+                }
+                catch (Exception) { owner.webImages[url] = null; }
+            }
+        }
+
+        private sealed class WindowHandlers
+        {
+            public MainWindow window;
+
+            public List<string> openFiles;
+
+            internal void OnActivated(object? b, EventArgs c)
+            {
+                window.CheckRunning();
+            }
+
+            internal void OnDrop(object? b, DragEventArgs e)
+            {
+                var files = DroppedMods(e);
+                // A drop with no usable mod files is ignored.
+                if (files != null && files.Count > 0) _ = window.InstallAny(files);
+            }
+        }
+
+        private sealed class LifetimeHandlers
+        {
+            public DispatcherTimer timer;
+
+            public WindowHandlers handlers;
+
+            internal void OnOpened(object? b, EventArgs c)
+            {
+                timer.Start();
+                handlers.window.CheckRunning();
+                // Files passed at start-up are installed before the update check and any one-click
+                // link.
+                if (handlers.openFiles.Count > 0) handlers.window.InstallAny(handlers.openFiles);
+                handlers.window.CheckUpdates(false);
+                var link = Program.OneClickLink;
+                if (link != null) handlers.window.OneClickInstall(link);
+            }
+
+            internal void OnClosed(object? b, EventArgs c)
+            {
+                timer.Stop();
+            }
+        }
+
+        private async Task ShowChangeId(PackageInfo package, InstalledMod? mod)
+        {
+            if (game is null || library is null) return;
+            var used = CharacterIds.Used(library, mod, package.Folder);
+            var forms = package.Forms.Count;
+            var taken = new HashSet<int>();
+            foreach (var id in used) taken.Add(id);
+            foreach (var id in package.Forms.Select(f => f.Id)) taken.Add(id);
+            var suggestion = CharacterIds.FreeStart(taken, package);
+            var box = new TextBox { Text = suggestion.ToString(), Width = 110, FontSize = 16, MaxLength = 4 };
+            var check = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, MaxWidth = 560 };
+            var confirm = DialogButton("Change ID", Icons.Edit, true, false);
+            // Accepts a first ID only if the whole block of forms fits: with 3 forms and
+            // Index.Highest 999, 997 passes (997–999) but 998 fails. A blank, negative or
+            // non-numeric entry yields null.
+            int? parse() => int.TryParse(box.Text?.Trim(), out var first) && first >= 0 && first + forms - 1 <= Index.Highest ? first : null;
+            void update()
+            {
+                if (parse() is int first)
+                {
+                    // Clashes are checked against the IDs used elsewhere, not against the
+                    // package's own form IDs, so moving a package onto part of its current range
+                    // is not reported as a clash.
+                    var clash = Enumerable.Range(first, forms).Where(used.Contains).ToArray();
+                    check.Text = clash.Length > 0 ? $"{Text.List(clash.Select(id => $"ID {id}"))} {(clash.Length == 1 ? "is" : "are")} already used." : forms == 1 ? $"ID {first} is free." : $"IDs {first}–{first + forms - 1} are free.";
+                }
+                else check.Text = "";
+            }
+            box.TextChanged += (_, _) => update();
+            var panel = new StackPanel { Spacing = 12 };
+            panel.Children.Add(new TextBlock { Text = $"{package.Name} uses {(forms == 1 ? $"ID {package.Id}" : $"IDs {CharacterIds.Span(package)} ({forms} forms)")}. Pick its new first ID:", TextWrapping = TextWrapping.Wrap, FontSize = 14, MaxWidth = 560 });
+            panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { box, SmallButton($"First free: {suggestion}", Icons.Check, (_, __) => box.Text = suggestion.ToString()) } });
+            panel.Children.Add(check);
+            var zj = panel.Children; { var zvl = new TextBlock { Text = "Its forms, Character Select pictures and transformations move with it. The old file is kept in Mods\\Removed.", FontSize = 12 }; zvl.Opacity = .6; zvl.TextWrapping = TextWrapping.Wrap; zvl.MaxWidth = 560; zj.Add(zvl); }
+            update();
+            Dispatcher.UIThread.Post(() => box.Focus(), DispatcherPriority.Input);
+            // The text is parsed again after confirming, and a value that fails parsing ends the
+            // dialog without moving anything.
+            if (!await ShowDialog("Change Character ID", panel, confirm) || parse() is not int next) return;
+            var newPath = await RunBusy($"Moving {package.Name} to {next}…", () => Changer.Move(game!, package, next));
+            Refresh();
+            if (newPath is not null)
+            {
+                // Picks the mod at the moved file's new path. If none matches, the previous
+                // selection is kept.
+                selected = library?.Mods.FirstOrDefault(m => Equals(m.File, newPath)) ?? selected;
+                RebuildInstalled();
+                SetStatus($"{package.Name} now uses {(forms == 1 ? $"ID {next}" : $"IDs {Moved(package, next)}")}.", SuccessBrush);
+            }
+        }
+    }
+}
