@@ -40,7 +40,7 @@ public static class ChipRenders
                 {
                     // TryAdd keeps the first mods-folder character found for an id, so a later mod
                     // claiming the same id never becomes its owner.
-                    if (mod.Source == RosterSource.ModsFolder)
+                    if (mod.Source == ModSource.Package)
                         owner.TryAdd(form.Id, (mod, package));
                     else
                         live.Add(form.Id);

@@ -54,3 +54,10 @@ public sealed record GbProfile(GbMod Mod, string Text, int Downloads, List<GbFil
 /// <param name="Name">The category's name.</param>
 /// <param name="Count">The count GameBanana reports for the category.</param>
 public sealed record GbCategory(int Id, string Name, int Count);
+
+/// <summary>A client of GameBanana's public web API.</summary>
+public sealed class GameBananaClient
+{
+    /// <summary>The archive types the program takes, lower case with the dot.</summary>
+    public static readonly string[] Archives = [".zip", ".7z", ".rar"];
+}

@@ -34,7 +34,7 @@ public static class IdOrganizer
         {
             // Only vanilla mods that are not retail edits are candidates; everything else is
             // pinned where it is.
-            if (mod.Source is ModSource.Vanilla && !package.RetailEdit)
+            if (mod.Source is ModSource.Package && !package.RetailEdit)
             {
                 characters.Add((mod, package));
                 continue;
@@ -143,3 +143,6 @@ public static class IdOrganizer
         return null;
     }
 }
+
+/// <summary>One planned move: the mod's character goes to start at <paramref name="To"/>.</summary>
+public sealed record IdMove(InstalledMod Mod, PackageInfo Package, int To, string Why);

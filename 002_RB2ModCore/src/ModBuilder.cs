@@ -164,7 +164,7 @@ public static class CharacterIds
 				}
 				string other = o.Source == ModSource.Game
 					? $"{p.Name} (the game's Raging Blast 1 roster)"
-					: $"{p.Name} ({(o.Source == ModSource.Staging ? Path.GetFileName(o.Path) : o.Name)})";
+					: $"{p.Name} ({(o.Source == ModSource.Package ? Path.GetFileName(o.Path) : o.Name)})";
 				issues.Add(new IdIssue(IssueLevel.Error, $"{span} also used by {other}: only one of them shows in the game."));
 			}
 			foreach (FormInfo f in package.Forms)

@@ -82,7 +82,7 @@ public static class ReplaceMods
         s = Regex.Replace(s, @"\s+-\s+(Copia|Copy|Cópia)(\s*\(\d+\))?(\.z?pak)$", "$3", RegexOptions.IgnoreCase);
         // "039_son-goku_1_3_2p_" keeps "039_son-goku_1_2p_": the extra digit after the slot number
         // is dropped.
-        s = Regex.Replace(s, @"^(\d{3}_[a-z]+_\d)_\d(_\d+p_)", "$1$2", RegexOptions.IgnoreCase);
+        s = Regex.Replace(s, @"^(\d{3}_[a-z-]+_\d)_\d(_\d+p_)", "$1$2", RegexOptions.IgnoreCase);
         return s;
     }
 
@@ -95,8 +95,8 @@ public static class ReplaceMods
         foreach (string k in keys.Distinct())
         {
             // Keys arrive lower-cased from Key, which is why the character part allows only
-            // "[a-z0-9]".
-            var m = Regex.Match(k, @"^(\d{3}_[a-z0-9]+(?:_\d+)?)_(\d)p(?:_d)?(?:_[isv])?\.z?pak$");
+            // "[a-z0-9-]" ("son-goku").
+            var m = Regex.Match(k, @"^(\d{3}_[a-z0-9-]+(?:_\d+)?)_(\d)p(?:_d)?(?:_[isv])?\.z?pak$");
             string label = m.Success
                 ? m.Groups[1].Value + " costume " + m.Groups[2].Value
                 : Path.GetFileNameWithoutExtension(k);
