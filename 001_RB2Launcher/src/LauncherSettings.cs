@@ -24,5 +24,21 @@ namespace RB2Launcher
         /// </summary>
         public uint Msaa { get; set; } = 1;
 
+        public LauncherSettings() { }
+
+        /// <summary>The window builds its settings positionally from the controls and the display.</summary>
+        public LauncherSettings(int DisplayIndex, LauncherDisplayMode DisplayMode, uint WindowWidth, uint WindowHeight,
+            uint InternalWidth, uint InternalHeight, bool VSync, uint Msaa, bool DiagnosticLog = false)
+        {
+            this.DisplayIndex = DisplayIndex;
+            this.DisplayMode = DisplayMode;
+            this.WindowWidth = WindowWidth;
+            this.WindowHeight = WindowHeight;
+            this.InternalWidth = InternalWidth;
+            this.InternalHeight = InternalHeight;
+            this.VSync = VSync;
+            this.Msaa = Msaa;
+            this.DiagnosticLog = DiagnosticLog;
+        }
     }
 }

@@ -137,6 +137,83 @@ public sealed partial class MainWindow : Window
     private Button installFolderButton = null!;
     private string? installError;
 
+    /// <param name="preview">Drawn once for --render-preview: no entrance animation, no pad
+    /// polling, no update check.</param>
+    public MainWindow(bool preview = false)
+    {
+        this.preview = preview;
+        settingsService = new GraphicsSettingsService();
+        gamepad = new GamepadInput();
+        displayCombo = new ComboBox();
+        modeCombo = new ComboBox();
+        windowResolutionCombo = new ComboBox();
+        internalResolutionCombo = new ComboBox();
+        msaaCombo = new ComboBox();
+        vsyncToggle = new ToggleSwitch();
+        logToggle = new ToggleSwitch();
+        statusText = new TextBlock();
+        controllerHint = new TextBlock();
+        overlayHost = new Grid { IsVisible = false };
+        newsTitle = new TextBlock();
+        newsList = new StackPanel();
+        updateRow = new Border();
+        updateText = new TextBlock();
+        updateProgress = new ProgressBar();
+        installRow = new Border();
+        installText = new TextBlock();
+        installHint = new TextBlock();
+        installProgress = new ProgressBar();
+        keyboardRows = [];
+        controllerRows = [];
+        internalResolutions =
+        [
+            new ResolutionOption(1280, 720), new ResolutionOption(1600, 900), new ResolutionOption(1920, 1080),
+            new ResolutionOption(2560, 1440), new ResolutionOption(3840, 2160)
+        ];
+        // The samples as GraphicsSettingsService writes them: 0 is off.
+        msaaOptions =
+        [
+            new MsaaOption(0, "Off"), new MsaaOption(2, "2× MSAA"), new MsaaOption(4, "4× MSAA"),
+            new MsaaOption(8, "8× MSAA")
+        ];
+        input = InputSettings.Load(LauncherEnvironment.InstallRoot);
+
+        Title = "Dragon Ball: Raging Blast 2 Launcher";
+        // The custom title row is drawn only where the system lets the page extend under it.
+        bool titleRow = OperatingSystem.IsWindows() && !LauncherEnvironment.IsWine;
+        ExtendClientAreaToDecorationsHint = titleRow;
+        ExtendClientAreaTitleBarHeightHint = TitleBarHeight;
+        Width = DesignWidth;
+        Height = DesignHeight + (titleRow ? TitleBarHeight : 0);
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Background = new SolidColorBrush(Color.FromRgb(7, 3, 6));
+
+        LoadDisplays();
+        // A first run has no Graphics.ini yet: it starts from the recommended settings.
+        bool firstRun = !settingsService.ConfigExists;
+        settings = settingsService.Load();
+        if (firstRun)
+            settings = RecommendedSettings(settings.DiagnosticLog);
+        Content = BuildShell(titleRow);
+        PopulateControls();
+        ReportEnvironment(firstRun);
+        RefreshInstallState();
+
+        KeyDown += OnKeyDown;
+        // Tunnelling, so a key being captured reaches the capture before any control acts on it.
+        AddHandler(KeyDownEvent, OnCaptureKeyDown, RoutingStrategies.Tunnel);
+        if (preview)
+            return;
+        DispatcherTimer padTimer = new(TimeSpan.FromMilliseconds(16), DispatcherPriority.Input,
+            (_, _) => PollGamepad());
+        padTimer.Start();
+        Opened += async (_, _) =>
+        {
+            await CheckForUpdates();
+            await RunInstallTestIfAsked();
+        };
+    }
+
     private Control BuildShell(bool titleRow)
     {
         Grid root = new()
@@ -1026,13 +1103,13 @@ public sealed partial class MainWindow : Window
         {
             updating = false;
             updateProgress.IsVisible = false;
-            ShowUpdate(false, false);
+            ShowUpdate(false, true);
             playButton.IsEnabled = true;
             SetStatus("The update was not installed", WarningBrush);
             UpdateService.LogUpdateError("game update to " + game.Version, "install", e);
             await ShowMessage("Update not installed",
                 UpdateService.ExplainUpdateError(e, "install") + Environment.NewLine + Environment.NewLine +
-                "The game is untouched. Open Help\\update_failed.log if you need the technical details.");
+                "The game is untouched. Open Logs\\Launcher.log if you need the technical details.");
         }
     }
 
@@ -2652,6 +2729,41 @@ public sealed partial class MainWindow : Window
         installRow.IsVisible = !installed;
         if (!installed)
             SetStatus("The game's files are not installed yet", WarningBrush);
+    }
+
+    private async Task Install(string path)
+    {
+        updating = true;
+        installError = null;
+        installIsoButton.IsEnabled = installFolderButton.IsEnabled = playButton.IsEnabled = false;
+        installProgress.Value = 0;
+        installProgress.IsVisible = true;
+        try
+        {
+            string result = await GameInstaller.InstallAsync(path, LauncherEnvironment.InstallRoot,
+                new Progress<GameInstaller.Progress>(p =>
+                {
+                    installProgress.Value = p.Share;
+                    SetStatus($"{p.Stage}  {p.Share * 100:F0}%", Brushes.White);
+                }));
+            RefreshInstallState();
+            SetStatus("The game's files are " + result + ". Press PLAY.", SuccessBrush);
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            installError = e.Message;
+            RefreshInstallState();
+            SetStatus("The game was not installed", WarningBrush);
+            // Not awaited, so the install (and the install test's report) finishes while the
+            // dialog is open.
+            _ = ShowMessage("The game was not installed", e.Message);
+        }
+        finally
+        {
+            updating = false;
+            installProgress.IsVisible = false;
+            installIsoButton.IsEnabled = installFolderButton.IsEnabled = playButton.IsEnabled = true;
+        }
     }
 
     private async Task InstallClicked(bool folder)

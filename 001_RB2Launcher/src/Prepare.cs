@@ -18,7 +18,7 @@ public static class Prepare
     /// A <see cref="IProgress{T}"/> that reports synchronously, on the calling thread, so the report
     /// has been written by the time Report returns.
     /// </summary>
-    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
     }
@@ -71,7 +71,9 @@ public static class Prepare
         string root = LauncherEnvironment.InstallRoot;
         try
         {
-            File.Delete(MarkerPath(root));
+            // File.Delete throws where the assets folder does not exist yet (a new root).
+            if (File.Exists(MarkerPath(root)))
+                File.Delete(MarkerPath(root));
             // Seeding happens before any check, so even a run that stops at exit code 3 or 4
             // leaves a save in place.
             SeedSave(root);

@@ -564,7 +564,8 @@ public static class UpdateService
     }
 
     /// <summary>Downloads the game package, verifies it and returns its local path.</summary>
-    public static async Task<string> DownloadPackageAsync(GameUpdate game, IProgress<double> progress)
+    public static async Task<string> DownloadPackageAsync(GameUpdate game, IProgress<double> progress,
+        string? folder = null)
     {
         if (game.NeedsFullDownload)
             throw new InvalidOperationException("This game needs the full download: no update package is made for its version any more.");
@@ -580,8 +581,9 @@ public static class UpdateService
         if (total > MaxPackageBytes)
             throw new InvalidDataException("The download is larger than expected.");
 
-        // The package goes to the temporary folder, which is always writable.
-        var target = Path.Combine(Path.GetTempPath(), game.ZipName);
+        // The package goes to the temporary folder, which is always writable, unless the caller
+        // names another.
+        var target = Path.Combine(folder ?? Path.GetTempPath(), game.ZipName);
         await using (var target_ = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None,
                                                   1024 * 1024, useAsync: true))
         await using (var source = await response.Content.ReadAsStreamAsync())
@@ -644,7 +646,7 @@ public static class UpdateService
     /// are copied into Backups first; the version marker is only updated
     /// once everything went well.
     /// </summary>
-    public static async Task ApplyGamePackageAsync(string zipPath, GameUpdate game)
+    public static async Task ApplyGamePackageAsync(string zipPath, GameUpdate game, string? installRoot = null)
     {
         if (game.NeedsFullDownload)
             throw new InvalidOperationException("This game needs the full download: no update package is made for its version any more.");
@@ -661,7 +663,8 @@ public static class UpdateService
         // already asynchronous.
         await Task.Run(() =>
         {
-            var root = LauncherEnvironment.InstallRoot;
+            var root = installRoot ?? LauncherEnvironment.InstallRoot;
+            var marker = Path.Combine(root, "Config", "installed_update.txt");
             var staging = Path.Combine(root, ".update_tmp");
             // A staging folder left by an interrupted run is cleared, so old files are not copied
             // in with the new ones.
@@ -769,10 +772,10 @@ public static class UpdateService
                     File.WriteAllText(path, changed, new UTF8Encoding(false));
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(InstalledMarker)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
                 // The marker is written last, so it names a package only when every step above
                 // succeeded.
-                File.WriteAllText(InstalledMarker, game.ZipSha256);
+                File.WriteAllText(marker, game.ZipSha256);
             }
             catch
             {
@@ -815,6 +818,18 @@ public static class UpdateService
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
         });
+    }
+
+    /// <summary>
+    /// Installs a game update over <paramref name="root"/>: the package given, or else the one
+    /// downloaded into <paramref name="downloadFolder"/> with its progress.
+    /// </summary>
+    public static async Task ApplyAsync(GameUpdate game, string root, string? package,
+        string downloadFolder, IProgress<double> progress)
+    {
+        package ??= await DownloadPackageAsync(game, progress, downloadFolder);
+        await ApplyGamePackageAsync(package, game, root);
+        LogInstall("updated to " + game.Version);
     }
 
     /// <summary>Relative path to stage under, or null to skip (protected folder).</summary>
