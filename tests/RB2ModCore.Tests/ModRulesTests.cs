@@ -122,6 +122,6 @@ public sealed class ModRulesTests : IDisposable
             Assert.Throws<InvalidOperationException>(() => ModActions.Remove(t.Game, t.Scan().Mods.Single()));
             Assert.True(File.Exists(file));
         }
-        finally { game.Kill(); }
+        finally { game.Kill(); game.WaitForExit(); }
     }
 }

@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Text.Json;
 using RB2ModCore;
 
+// Tests that move mods must not run while another test runs the game's program.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RB2ModCore.Tests;
 
 /// <summary>A game folder in a temp folder, and .rb2mod files made for it.</summary>
