@@ -54,7 +54,7 @@ public static class Cli
                     // Passing null for both filters counts every used id, so the list shows ids
                     // free across the whole library.
                     var free = CharacterIds.FreeRuns(
-                        CharacterIds.Used(library, null, null));
+                        CharacterIds.Used(library, (InstalledMod?)null, null));
                     // Each run is (start, length); a run starting at 40 with length 3 prints as
                     // "40-42", and one of length 1 prints as just "40".
                     Console.WriteLine("Free: " + string.Join(", ", free.Select(
@@ -141,7 +141,7 @@ public static class Cli
                             + $"{replace.Keys.Count} keys ({ReplaceMods.Describe(replace.Keys)})");
                     foreach (var (folder, list) in ReplaceMods.Clashes(ReplaceMods.Installed(game)))
                         Console.WriteLine($"CLASH {Path.GetFileName(folder)} vs "
-                            + string.Join(", ", list.Select(l => l.Mod.Name + " [" + string.Join(",", l.On) + "]")));
+                            + string.Join(", ", list.Select(l => l.other.Name + " [" + string.Join(",", l.keys) + "]")));
                     return 0;
                 case "organize":
                 {

@@ -46,19 +46,79 @@ public sealed partial class MainWindow : Window {
 			// GameBananaClient.Archives, so ".ZIP" matches the same as ".zip".
 			archives = Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories)
 				.Where(p => GameBananaClient.Archives.Contains(Path.GetExtension(p).ToLowerInvariant())).ToList();
-			scan = ReplaceMods.Scan(full, name, recurse: true);
+			scan = ReplaceMods.Scan(full, name, prefixGeneric: true);
 			return "";
 		}) is null) return;
 
 		if (packages!.Count > 0)
-			await InstallFiles(packages!, null, null, refreshAfter: true);
+			await InstallFiles(packages!, null, null);
 		foreach (var archive in archives!)
-			await InstallArchive(archive, ReplaceMods.FolderName(Path.GetFileNameWithoutExtension(archive)), null, null, null, refreshAfter: true);
+			await InstallArchive(archive, ReplaceMods.FolderName(Path.GetFileNameWithoutExtension(archive)), null, null, null);
 		// A folder with no packages and no archives still goes through InstallReplace even when
 		// the scan found no units, so an empty or unrecognised folder still reaches the user
 		// instead of doing nothing silently.
 		if (scan!.Units.Count > 0 || (packages.Count == 0 && archives.Count == 0))
-			await InstallReplace(scan, null, null);
+			await InstallReplacer(scan, null, null);
+	}
+
+	/// <summary>Installs .rb2mod files after one confirmation that says what each does to the IDs; returns how many were installed.</summary>
+	private async Task<int> InstallFiles(IReadOnlyList<string> files, (GbMod Mod, GbFile File)? source = null,
+		IReadOnlyCollection<InstalledMod>? replacing = null, bool ask = true) {
+		if (game is null || library is null) return 0;
+		// A file that isn't a mod is named with its reason; the others still go in.
+		var states = new List<InstallState>();
+		var problems = new List<string>();
+		foreach (var file in files) {
+			try {
+				var info = Rb2ModFile.Read(file);
+				states.Add(new InstallState { @file = file, info = info, steps = ModActions.Plan(library, info, replacing), window = this });
+			} catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or JsonException) {
+				problems.Add($"{Path.GetFileName(file)}: {ex.Message}");
+			}
+		}
+		if (states.Count == 0) {
+			await ShowMessage("Not a mod", string.Join("\n", problems));
+			return 0;
+		}
+		if (ask) {
+			var body = new StackPanel { Spacing = 6, MaxWidth = 560 };
+			foreach (var state in states) {
+				body.Children.Add(Text(state.info.Name + (state.info.Author.Length > 0 ? " by " + state.info.Author : ""), 15, null, bold: true));
+				foreach (var step in state.steps)
+					body.Children.Add(Text($"{step.Package.Name}: {step.Note}", 13, step.Moves ? WarningBrush : MutedBrush));
+				foreach (var same in library.Mods.Where(state.IsSameFile))
+					body.Children.Add(Text($"Takes the place of the installed {Path.GetFileName(same.Path)}, which is kept in Mods\\Removed.", 13, WarningBrush));
+				foreach (var same in library.Mods.Where(m => state.IsEnabledSameName(m) && !state.IsSameFile(m)))
+					body.Children.Add(Text($"A mod of the same name is on already: {Path.GetFileName(same.Path)}.", 13, WarningBrush));
+			}
+			foreach (var problem in problems) body.Children.Add(Text(problem, 13, ErrorBrush));
+			var title = states.Count == 1 ? "Install Mod" : $"Install {states.Count} Mods";
+			if (!await ShowDialog(title, new ScrollViewer { Content = body, MaxHeight = 420 }, "Install", Icons.Download)) return 0;
+		}
+		var installed = new List<string>();
+		var notes = new List<string>();
+		foreach (var state in states) {
+			// Planned again on the mods as they are now, so two files bringing one ID don't both take it.
+			state.steps = ModActions.Plan(library!, state.info, replacing);
+			if (await RunBusy($"Installing {state.info.Name}…", state.Install) is not { } done) continue;
+			notes.AddRange(done);
+			installed.Add(state.installedPath);
+			if (source is { } src)
+				try { ModDownloads.Record(game, Path.GetFileName(state.installedPath), state.info.Name, src.Mod, src.File); }
+				catch (IOException) { }
+			Refresh();
+		}
+		// What an update takes the place of goes to Mods\Removed once the new files are in.
+		var game0 = game;
+		if (installed.Count > 0 && replacing is not null)
+			foreach (var old in replacing.Where(m => File.Exists(m.Path) && !installed.Contains(m.Path, StringComparer.OrdinalIgnoreCase)))
+				await RunBusy($"Removing {old.Name}…", () => ModActions.Remove(game0, old));
+		if (installed.Count == 0) return 0;
+		Refresh();
+		selected = library?.Mods.FirstOrDefault(m => string.Equals(m.Path, installed[^1], StringComparison.OrdinalIgnoreCase)) ?? selected;
+		RebuildInstalled();
+		SetStatus(string.Join(" ", notes), SuccessBrush);
+		return installed.Count;
 	}
 
 	/// <summary>Deletes a mod for good, after asking; keeping it is just turning it off.</summary>
@@ -251,7 +311,7 @@ public sealed partial class MainWindow : Window {
 		// When the body has a TextBox, focus is left alone so that the box can take it. Otherwise
 		// focus is posted to run after layout, when the buttons can take it.
 		if (body.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault() is null)
-			Dispatcher.UIThread.Post(() => (confirm as InputElement ?? cancel).Focus(Avalonia.Input.NavigationMethod.Directional));
+			Dispatcher.UIThread.Post(() => (confirm as Avalonia.Input.InputElement ?? cancel).Focus(Avalonia.Input.NavigationMethod.Directional));
 		return answer.Task;
 	}
 
@@ -295,13 +355,13 @@ public sealed partial class MainWindow : Window {
 			// The delay gives the page time to load from GameBanana before it is shown.
 			case "browse": ShowPage("browse"); return Task.Delay(9000); // let the first look at GameBanana finish
 			case "open": if (Program.OpenFiles.Count > 0) InstallAny(Program.OpenFiles); return Task.Delay(4000);
-			case "replace": selected = library?.Mods.FirstOrDefault(m => m.Source == ModSource.Replacement && ClashesOf(m).Count > 0) ?? selected; RebuildInstalled(); break;
-			case "updates": selected = library?.Mods.FirstOrDefault(m => m.Name.StartsWith("Vegito")) ?? selected; return CheckUpdates(auto: true);
+			case "replace": selected = library?.Mods.FirstOrDefault(m => m.Source == ModSource.Replace && ClashesOf(m).Count > 0) ?? selected; RebuildInstalled(); break;
+			case "updates": selected = library?.Mods.FirstOrDefault(m => m.Name.StartsWith("Vegito")) ?? selected; return CheckUpdates(manual: false);
 			case "oneclick": if (Program.OneClickLink is not { } link) break; OneClickInstall(link); return Task.Delay(9000);
 			case "browse-all": browseOther.IsChecked = true; ShowPage("browse"); return Task.Delay(9000); // the same mods plus the ones for other games
 			case "organize": ShowPage("ids"); OrganizeClicked(); break;
-			case "install": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Loose && m.Error is null) is { } loose) InstallFiles([loose.Path], null, null, refreshAfter: true); break;
-			case "change": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Loose && m.Packages.Any(p => p.Kind == "character" && !p.RetailEdit)) is { } ch) ChangeIdClicked(ch, ch.Packages.First(p => p.Kind == "character" && !p.RetailEdit)); break;
+			case "install": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Package && m.Error is null) is { } loose) InstallFiles([loose.Path], null, null); break;
+			case "change": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Package && m.Packages.Any(p => p.Kind == "character" && !p.RetailEdit)) is { } ch) ChangeIdClicked(ch, ch.Packages.First(p => p.Kind == "character" && !p.RetailEdit)); break;
 		}
 		return Task.CompletedTask;
 	}

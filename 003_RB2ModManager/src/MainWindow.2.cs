@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255))
         };
         TextBlock detail = Text(Size(file.Size), 12, MutedBrush);
-        Button button = DialogButton("Cancel");
+        Button button = DialogButton("Cancel", null, false);
         button.HorizontalAlignment = HorizontalAlignment.Right;
         button.Click += (_, _) => cancel.Cancel();
 
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                byte[] data = await banana.Picture(url);
+                byte[] data = await banana.Image(url);
                 if (data.Length == 0)
                     return;
                 using MemoryStream stream = new(data);

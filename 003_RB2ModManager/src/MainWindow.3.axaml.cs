@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Only replacement mods can clash; the clash list is not consulted for any other kind.
     /// </summary>
-    bool HasClashes(InstalledMod m) => m.Source == ModSource.Replacement && ClashesOf(m).Count > 0;
+    bool HasClashes(InstalledMod m) => m.Source == ModSource.Replace && ClashesOf(m).Count > 0;
 
     // ==============================================================
     // List, filter, sort
@@ -240,7 +240,7 @@ public sealed partial class MainWindow
         /// Mod packs are matched by file name, ignoring case.
         /// </summary>
         internal bool IsSameFile(InstalledMod m) =>
-            m.Source == ModSource.ModPack && string.Equals(Path.GetFileName(m.Path),
+            m.Source == ModSource.Package && string.Equals(Path.GetFileName(m.Path),
                                                 info.FileName, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
@@ -249,7 +249,7 @@ public sealed partial class MainWindow
         internal List<string> Install() => ModActions.Install(window.library, @file, steps, out installedPath);
 
         internal bool IsEnabledSameName(InstalledMod m) =>
-            m.Source == ModSource.ModPack && m.Enabled && m.Name == info.Name;
+            m.Source == ModSource.Package && m.Enabled && m.Name == info.Name;
     }
 }
 public sealed partial class MainWindow
@@ -359,7 +359,7 @@ public sealed partial class MainWindow
         internal string InstallUnit(ReplaceUnit u) => ReplaceMods.Install(game0, u);
 
         internal bool IsFirstUnit(InstalledMod m) =>
-            m.Source == ModSource.Replacement && m.Name.Equals(units[0].Name, StringComparison.OrdinalIgnoreCase);
+            m.Source == ModSource.Replace && m.Name.Equals(units[0].Name, StringComparison.OrdinalIgnoreCase);
     }
 }
 public sealed partial class MainWindow

@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
         });
         int forms = slot.Package.Forms.Count;
-        string from = slot.Owner.Source == ModSource.Engine ? "Engine folder" : Path.GetFileName(slot.Owner.Path);
+        string from = slot.Owner.Source == ModSource.WorkingFolder ? "Engine folder" : Path.GetFileName(slot.Owner.Path);
         names.Children.Add(Text((forms > 1 ? $"{forms} forms  ·  " : "") + from, 11.5, MutedBrush, false));
         Grid.SetColumn(names, 2);
         grid.Children.Add(names);
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             {
                 noteBrush = WarningBrush;
                 note = "Installed twice (also "
-                       + (twin.Owner.Source == ModSource.Engine ? "an Engine folder" : Path.GetFileName(twin.Owner.Path)) + ")";
+                       + (twin.Owner.Source == ModSource.WorkingFolder ? "an Engine folder" : Path.GetFileName(twin.Owner.Path)) + ")";
             }
             else if (slot.Issues.Any(i => i.Level == IssueLevel.Warning))
             {
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
         // Only mod-folder characters that are not edits of game characters can be renumbered by
         // hand. Engine-folder rows and retail edits get no button, so column 4 stays empty for
         // them.
-        if (slot.Owner.Source == ModSource.Mods && !slot.Package.RetailEdit)
+        if (slot.Owner.Source == ModSource.Package && !slot.Package.RetailEdit)
         {
             var edit = SmallButton("", Icons.Edit, (_, _) => ChangeIdClicked(slot.Owner, slot.Package));
             edit.Width = 34;

@@ -38,8 +38,9 @@ public sealed partial class MainWindow
                 (scan.Skipped.Count > 0 ? "\n\n" + string.Join("\n", scan.Skipped.Take(8)) : ""));
             return 0;
         }
-        var installed = library.Mods
-            .Where(m => m.Replacement is { Enabled: true }).Select(m => m.Replacement!).Where(m => IsSwap(m)).ToList();
+        var picker = new ReplaceState { replacing = replacing!, scan = scan };
+        var installed = picker.installed = library.Mods
+            .Where(m => m.Replacement is { Enabled: true }).Select(m => m.Replacement!).Where(picker.IsNotReplaced).ToList();
         var boxes = new List<(ReplaceUnit Unit, CheckBox Box)>();
         var panel = new StackPanel { Spacing = 10, MaxWidth = 600 };
         panel.Children.Add(new TextBlock
@@ -55,7 +56,7 @@ public sealed partial class MainWindow
             Content = "Turn off the installed mods that use the same files", FontSize = 13, IsChecked = true, IsVisible = false
         };
         var confirm = DialogButton("Install", Icons.Download, true);
-        bool updating = false;
+        (picker.boxes, picker.clashNote, picker.turnOff, picker.confirm) = (boxes, clashNote, turnOff, confirm);
         foreach (var unit in scan.Units)
         {
             // When a download names the parts it replaces, those start checked; if none of the
@@ -71,13 +72,14 @@ public sealed partial class MainWindow
             header.Children.Add(new TextBlock { Text = unit.Name, FontSize = 13.5, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
             header.Children.Add(Text($"Replaces {unit.Summary}  ·  {unit.Files.Count} file{(unit.Files.Count == 1 ? "" : "s")}", 12, MutedBrush));
             box.Content = header;
-            box.IsCheckedChanged += (_, _) => RefreshReplaceDialog(boxes, clashNote, confirm);
+            // Ticking a part unticks the ticked ones that share a file with it.
+            box.IsCheckedChanged += new ReplaceBoxToggle { box = box, row = new UnitRow { picker = picker, unit = unit } }.OnCheckedChanged;
             boxes.Add((unit, box));
             list.Children.Add(box);
         }
         // The hint shows only when several parts exist and at least one isn't a pairing part,
         // since those are alternatives meant to be picked one at a time.
-        if (scan.Units.Count > 1 && scan.Units.Any(u => !u.Pairing))
+        if (scan.Units.Count > 1 && scan.Units.Any(picker.SharesFiles))
             panel.Children.Add(Text("Some parts are versions of the same costume: pick one of each.", 13, AccentHotBrush));
         panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 300 });
         panel.Children.Add(clashNote);
@@ -93,20 +95,20 @@ public sealed partial class MainWindow
             });
         // Runs once before the dialog shows so the clash note and Install button reflect the
         // starting choices, not only later clicks.
-        RefreshReplaceDialog(boxes, clashNote, confirm);
+        picker.UpdateConfirm();
 
         if (!await ShowDialog(source is { } s ? "Install " + s.Mod.Name : "Install Replacement Mod", panel, confirm)) return 0;
-        var units = boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Unit).ToList();
-        var keysChosen = units.SelectMany(u => u.Keys).ToHashSet();
+        var units = picker.units = boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Unit).ToList();
+        picker.keysChosen = units.SelectMany(u => u.Keys).ToHashSet();
         // The list of mods to turn off is taken from those enabled when the dialog opened, not
         // recomputed after the user's picks.
-        var off = turnOff.IsChecked == true ? installed.Where(IsSwap).ToList() : new List<ReplaceMod>();
+        var off = picker.off = turnOff.IsChecked == true ? installed.Where(picker.IsClashing).ToList() : new List<ReplaceMod>();
         // The field is copied before the background call so the install keeps using this game even
         // if the field changes while it runs.
-        var game0 = game;
+        picker.game0 = game;
         // A null result means the install didn't finish, so no sources, previews or status are
         // recorded.
-        if (await RunBusy("Installing…", () => ReplaceMods.Install(game0, units, off)) is null) return 0;
+        if (await RunBusy("Installing…", picker.Install) is null) return 0;
         // Keep the downloaded mod's preview and note where each part was installed from.
         if (source is { } src)
         {
@@ -138,24 +140,30 @@ public sealed partial class MainWindow
         return units.Count;
     }
 
-    /// <summary>Turns an installed mod's replacement on or off from its card. Nothing is deleted.</summary>
+    /// <summary>Two parts pair when they carry a file in common: the game can load only one of them.</summary>
+    private static bool UnitsPair(ReplaceUnit a, ReplaceUnit b) => a.Keys.Intersect(b.Keys).Any();
+
+    /// <summary>The row's check box and its menu: turns the mod on or off.</summary>
+    private Task SetEnabledClicked(InstalledMod mod, bool enabled) => SetActive(mod, enabled);
+
+    /// <summary>Turns an installed mod (a .rb2mod or a replacement) on or off from its row. Nothing is deleted.</summary>
     private async Task SetActive(InstalledMod mod, bool enabled)
     {
         if (game is null) return;
         // Copied for the background call, like in the install.
-        var game0 = game;
-        string? path = await RunBusy(enabled ? "Turning on…" : "Turning off…",
-            () => enabled ? ReplaceMods.Enable(game0, mod.Replacement!.Folder) : ReplaceMods.Disable(game0, mod.Replacement!.Folder));
+        var state = new EnableState { mod = mod, game0 = game, enabled = enabled };
+        string? path = await RunBusy(enabled ? "Turning on…" : "Turning off…", state.Apply);
         // Refreshes even on failure so the cards show what's actually on disk.
         Refresh();
         if (path is null) return;
         // Enabling or disabling can move the folder, so the mod is found again by the returned
         // path.
-        selected = library?.Mods.FirstOrDefault(m => m.Replacement?.Folder == path) ?? selected;
+        state.path = path;
+        selected = library?.Mods.FirstOrDefault(state.IsAtPath) ?? selected;
         RebuildInstalled();
         SetStatus(enabled
             ? mod.Name + " is on." + (selected is { Replacement: not null } current && ClashesOf(current).Count > 0
-                ? " It shares files with " + string.Join(", ", ClashesOf(current).Select(c => c.Mod.Name)) + ": the game loads neither copy."
+                ? " It shares files with " + string.Join(", ", ClashesOf(current).Select(c => c.Other.Name)) + ": the game loads neither copy."
                 : "")
             : $"{mod.Name} is off: the game doesn't load it (it waits in {(mod.Replacement is null ? "Mods\\Disabled" : "ModManager\\Disabled")}).", MutedBrush);
     }

@@ -110,7 +110,7 @@ namespace RB2ModManager
             if (library != null)
             {
                 var all = library.Mods;
-                var listed = all.Where(m => m.Source == ModSource.Mods).ToList();
+                var listed = all.Where(m => m.Source == ModSource.Package).ToList();
                 long bytesUsed = 0;
                 foreach (var mod in listed)
                     try
@@ -123,11 +123,11 @@ namespace RB2ModManager
                     {
                     }
 
-                var replacements = all.Count(m => m.Source == ModSource.Replaced);
+                var replacements = all.Count(m => m.Source == ModSource.Replace);
                 // The "on" count takes enabled mods from the Mods and Replaced sources only.
                 // Working folders are always read by the game and are not counted as switched on.
                 modCount.Text = $"{listed.Count} mod{(listed.Count == 1 ? "" : "s")}" + (replacements > 0 ? $" + {replacements} replacement{(replacements == 1 ? "" : "s")}" : "") +
-                                $"  ·  {all.Count(m => m.Enabled && m.Source is ModSource.Mods or ModSource.Replaced)} on" +
+                                $"  ·  {all.Count(m => m.Enabled && m.Source is ModSource.Package or ModSource.Replace)} on" +
                                 $"  ·  {Size(bytesUsed)}";
 
                 // The empty-library notice is added and listing still goes on. With no mods, every
@@ -153,7 +153,7 @@ namespace RB2ModManager
                         return;
                     if (section != null)
                     {
-                        modList.Children.Add(Text(section, 10.5, MutedBrush, bold: true, margin: new Thickness(6, 14, 0, 4)));
+                        modList.Children.Add(new Border { Margin = new Thickness(6, 14, 0, 4), Child = Text(section, 10.5, MutedBrush, bold: true) });
                         // Row striping starts again under each section heading. The unnamed first
                         // section keeps counting from 0.
                         index = 0;
@@ -162,7 +162,7 @@ namespace RB2ModManager
                 }
 
                 Add(null, listed);
-                Add("REPLACEMENTS", all.Where(m => m.Source == ModSource.Replaced));
+                Add("REPLACEMENTS", all.Where(m => m.Source == ModSource.Replace));
                 Add("ENGINE WORKING FOLDERS", all.Where(m => m.Source == ModSource.WorkingFolder));
 
                 // index is only 0 here when no section added a row, because each added row moves
@@ -209,7 +209,7 @@ namespace RB2ModManager
             var row = ModRowGrid();
             row.MinHeight = 50;
 
-            if (mod.Source is ModSource.Mods or ModSource.Replaced)
+            if (mod.Source is ModSource.Package or ModSource.Replace)
             {
                 var check = new CheckBox { IsChecked = mod.Enabled, IsEnabled = !gameRunning, MinWidth = 0, Padding = new Thickness(0) };
                 ToolTip.SetTip(check, mod.Enabled ? "On: the game loads it" : "Off: the game doesn't load it");
@@ -239,9 +239,9 @@ namespace RB2ModManager
                 line.Children.Add(Badge("Broken", ErrorBrush));
             else if (ClashesOf(mod).Count > 0)
                 line.Children.Add(Badge("Same files", ErrorBrush));
-            else if (mod.Enabled && worst == IssueLevel.Conflict)
+            else if (mod.Enabled && worst == IssueLevel.Error)
                 line.Children.Add(Badge("ID clash", ErrorBrush));
-            else if (mod.Enabled && worst == IssueLevel.Caution)
+            else if (mod.Enabled && worst == IssueLevel.Warning)
                 line.Children.Add(Badge("Check IDs", WarningBrush));
             left.Children.Add(line);
             left.Children.Add(new TextBlock
@@ -261,7 +261,7 @@ namespace RB2ModManager
                 "replace" => "—",
                 _ => "game files"
             }));
-            AddCell(row, 3, Text(what, 13, (worst == IssueLevel.Conflict && mod.Enabled) ? ErrorBrush : null));
+            AddCell(row, 3, Text(what, 13, (worst == IssueLevel.Error && mod.Enabled) ? ErrorBrush : null));
             AddCell(row, 4, Text(mod.Info?.Author is { Length: > 0 } a ? a : "—", 13, MutedBrush));
             AddCell(row, 5, Text(mod.Info?.Version is { Length: > 0 } v ? v : "—", 13, MutedBrush));
 
@@ -300,22 +300,48 @@ namespace RB2ModManager
             return host;
         }
 
+        /// <summary>The columns of the installed list: check box, picture, name, IDs, author, version.
+        /// The rows and the heading above them share it, so they line up.</summary>
+        private static Grid ModRowGrid()
+        {
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(44)));
+            grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(52)));
+            grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(110)));
+            grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(120)));
+            grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(70)));
+            return grid;
+        }
+
+        /// <summary>Puts a control in one column of a row, centred in its height.</summary>
+        private static void AddCell(Grid row, int column, Control cell)
+        {
+            cell.VerticalAlignment = VerticalAlignment.Center;
+            if (column < 2)
+                cell.HorizontalAlignment = HorizontalAlignment.Center;
+            else
+                cell.Margin = new Thickness(0, 0, 10, 0);
+            Grid.SetColumn(cell, column);
+            row.Children.Add(cell);
+        }
+
         /// <summary>Right-click menu of one row. Only mod folders can be removed: the
         /// engine's own working folders are not the manager's to delete.</summary>
         private ContextMenu RowMenu(InstalledMod mod)
         {
             var items = new List<Control>();
-            var movable = mod.Source is ModSource.Mods or ModSource.Replaced;
+            var movable = mod.Source is ModSource.Package or ModSource.Replace;
             // Turning on or off, removing and deleting are offered only for Mods and Replaced
             // sources. These are disabled while the game runs, so files in use are not moved.
             if (movable)
-                items.Add(el(mod.Enabled ? "Turn Off" : "Turn On", mod.Enabled ? Icons.Close : Icons.Check, () => SetEnabledClicked(mod, !mod.Enabled), enabled: !gameRunning));
-            items.Add(el("Show in Folder", Icons.Folder, () => ShowInFolder(mod.Path)));
+                items.Add(MenuEntry(mod.Enabled ? "Turn Off" : "Turn On", mod.Enabled ? Icons.Close : Icons.Check, () => SetEnabledClicked(mod, !mod.Enabled), enabled: !gameRunning));
+            items.Add(MenuEntry("Show in Folder", Icons.Folder, () => ShowInFolder(mod.Path)));
             if (movable)
             {
                 items.Add(new Separator());
-                items.Add(el("Remove (keep a copy)", Icons.Trash, () => RemoveClicked(mod), enabled: !gameRunning));
-                items.Add(el("Delete", Icons.Trash, () => DeleteClicked(mod), enabled: !gameRunning, danger: true));
+                items.Add(MenuEntry("Remove (keep a copy)", Icons.Trash, () => RemoveClicked(mod), enabled: !gameRunning));
+                items.Add(MenuEntry("Delete", Icons.Trash, () => DeleteClicked(mod), enabled: !gameRunning, danger: true));
             }
 
             return new ContextMenu { ItemsSource = items };

@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        if (mod.Source == ModSource.ReplaceGame)
+        if (mod.Source == ModSource.Replace)
         {
             stack.Children.Add(ReplaceDetail(mod));
         }
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
                 // a button that said "Change…" read as renaming the character itself, which
                 // is the one thing this does not do.
 
-                if (mod.Source == ModSource.Bairro && !package.RetailEdit)
+                if (mod.Source == ModSource.Package && !package.RetailEdit)
                 {
                     Button change = SmallButton("Change ID", Icons.Edit, (_, _) => ChangeIdClicked(mod, package));
                     // Changing IDs or removing a mod is turned off while the game runs, as it has
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        if (mod.Source == ModSource.Engine)
+        if (mod.Source == ModSource.WorkingFolder)
         {
             stack.Children.Add(new TextBlock
             {
@@ -206,8 +206,8 @@ public sealed partial class MainWindow : Window
         // and is changed there.
         switch (mod.Source)
         {
-            case ModSource.Bairro:
-            case ModSource.ReplaceGame:
+            case ModSource.Package:
+            case ModSource.Replace:
                 {
                     Button remove = SmallButton("Remove", Icons.Trash, (_, _) => RemoveClicked(mod));
                     remove.IsEnabled = !gameRunning;
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
     /// whatever its source.
     /// </summary>
     private Control PictureIcon(InstalledMod mod, double size) => IconPath(
-        mod.Error is not null ? Icons.Warning : mod.Source == ModSource.Engine ? Icons.Folder : Icons.Puzzle,
+        mod.Error is not null ? Icons.Warning : mod.Source == ModSource.WorkingFolder ? Icons.Folder : Icons.Puzzle,
         size,
         mod.Error is null ? new SolidColorBrush(Color.FromArgb(150, 255, 145, 91)) : ErrorBrush);
 
@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window
         IBrush colour = issue.Level switch
         {
             IssueLevel.Warning => WarningBrush,
-            IssueLevel.Blocking => ErrorBrush,
+            IssueLevel.Error => ErrorBrush,
             _ => MutedBrush,
         };
 
@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
         line.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 
         Avalonia.Controls.Shapes.Path mark = IconPath(
-            issue.Level == IssueLevel.Info ? Icons.Info : Icons.Warning,
+            issue.Level == IssueLevel.Note ? Icons.Info : Icons.Warning,
             13, colour);
         mark.VerticalAlignment = VerticalAlignment.Top;
         mark.Margin = new Thickness(0, 2, 0, 0);

@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
                 return await InstallFiles(packages, source, replacingPackages, ask);
             }
             // Here scan cannot be null: packages stayed null, so the lambda went on to run Scan.
-            return await InstallReplace(scan!, source, replacing);
+            return await InstallReplacer(scan!, source, replacing);
         }
         finally
         {
@@ -444,7 +444,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private ModUpdate? UpdateFor(InstalledMod mod) => mod.Source switch
     {
-        ModSource.Rb2Mod => updates.FirstOrDefault(u => u.Installed.Kind == "rb2mod"
+        ModSource.Package => updates.FirstOrDefault(u => u.Installed.Kind == "rb2mod"
             && string.Equals(u.Installed.File, Path.GetFileName(mod.Path), StringComparison.OrdinalIgnoreCase)),
         ModSource.Replace => updates.FirstOrDefault(u => u.Installed.Kind == "replace"
             && string.Equals(u.Installed.File, Path.GetFileName(mod.Path), StringComparison.OrdinalIgnoreCase)),
@@ -512,7 +512,7 @@ public sealed partial class MainWindow : Window
         {
             // The installed packages named by these leads are passed as previous so they are
             // replaced. ask is false because the user already chose to update.
-            var previous = library.Mods.Where(m => m.Source == ModSource.Rb2Mod
+            var previous = library.Mods.Where(m => m.Source == ModSource.Package
                 && same.Any(u => string.Equals(u.Installed.File, Path.GetFileName(m.Path), StringComparison.OrdinalIgnoreCase))).ToList();
             added = await InstallFromBanana(profile.Mod, update.File, previous, ask: false);
         }

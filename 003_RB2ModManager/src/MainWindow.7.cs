@@ -31,7 +31,7 @@ namespace RB2ModManager
                 row.picker.updating = false;
                 // Called once after the flag is cleared, so a single click gives one selection
                 // update however many boxes were changed.
-                row.picker.OnSelectionChanged();
+                row.picker.UpdateConfirm();
             }
 
             /// <summary>
@@ -40,6 +40,13 @@ namespace RB2ModManager
             /// </summary>
             internal bool Overlaps((ReplaceUnit, Avalonia.Controls.CheckBox) b) =>
                 (object)b.Item2 != (object)box && b.Item1.Keys.Intersect(row.unit.Keys).Any();
+        }
+
+        /// <summary>One part's box in the replacement install dialog.</summary>
+        private sealed class UnitRow
+        {
+            public ReplaceState picker;
+            public ReplaceUnit unit;
         }
 
         private sealed class NameFilter
@@ -122,6 +129,9 @@ namespace RB2ModManager
             }
         }
 
+        /// <summary>The pencil of the IDs page and the Change ID button of the detail pane.</summary>
+        private Task ChangeIdClicked(InstalledMod mod, PackageInfo package) => ShowChangeId(package, mod);
+
         private async Task ShowChangeId(PackageInfo package, InstalledMod? mod)
         {
             if (game is null || library is null) return;
@@ -134,40 +144,29 @@ namespace RB2ModManager
             var box = new TextBox { Text = suggestion.ToString(), Width = 110, FontSize = 16, MaxLength = 4 };
             var check = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, MaxWidth = 560 };
             var confirm = DialogButton("Change ID", Icons.Edit, true, false);
-            // Accepts a first ID only if the whole block of forms fits: with 3 forms and
-            // Index.Highest 999, 997 passes (997–999) but 998 fails. A blank, negative or
-            // non-numeric entry yields null.
-            int? parse() => int.TryParse(box.Text?.Trim(), out var first) && first >= 0 && first + forms - 1 <= Index.Highest ? first : null;
-            void update()
-            {
-                if (parse() is int first)
-                {
-                    // Clashes are checked against the IDs used elsewhere, not against the
-                    // package's own form IDs, so moving a package onto part of its current range
-                    // is not reported as a clash.
-                    var clash = Enumerable.Range(first, forms).Where(used.Contains).ToArray();
-                    check.Text = clash.Length > 0 ? $"{Text.List(clash.Select(id => $"ID {id}"))} {(clash.Length == 1 ? "is" : "are")} already used." : forms == 1 ? $"ID {first} is free." : $"IDs {first}–{first + forms - 1} are free.";
-                }
-                else check.Text = "";
-            }
-            box.TextChanged += (_, _) => update();
+            // The typed ID is checked as it is typed: a taken ID names its owner, below 101 is
+            // refused, past 255 is allowed with a warning.
+            var change = new IdChange { window = this, mod = mod!, path = mod!.Path, package = package, forms = forms, used = used, suggestion = suggestion, box = box, check = check, confirm = confirm };
+            box.TextChanged += change.OnTextChanged;
             var panel = new StackPanel { Spacing = 12 };
             panel.Children.Add(new TextBlock { Text = $"{package.Name} uses {(forms == 1 ? $"ID {package.Id}" : $"IDs {CharacterIds.Span(package)} ({forms} forms)")}. Pick its new first ID:", TextWrapping = TextWrapping.Wrap, FontSize = 14, MaxWidth = 560 });
-            panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { box, SmallButton($"First free: {suggestion}", Icons.Check, (_, __) => box.Text = suggestion.ToString()) } });
+            panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { box, SmallButton($"First free: {suggestion}", Icons.Check, change.UseSuggestion) } });
             panel.Children.Add(check);
             var zj = panel.Children; { var zvl = new TextBlock { Text = "Its forms, Character Select pictures and transformations move with it. The old file is kept in Mods\\Removed.", FontSize = 12 }; zvl.Opacity = .6; zvl.TextWrapping = TextWrapping.Wrap; zvl.MaxWidth = 560; zj.Add(zvl); }
-            update();
-            Dispatcher.UIThread.Post(() => box.Focus(), DispatcherPriority.Input);
+            change.Check();
+            Dispatcher.UIThread.Post(change.FocusBox, DispatcherPriority.Input);
             // The text is parsed again after confirming, and a value that fails parsing ends the
             // dialog without moving anything.
-            if (!await ShowDialog("Change Character ID", panel, confirm) || parse() is not int next) return;
-            var newPath = await RunBusy($"Moving {package.Name} to {next}…", () => Changer.Move(game!, package, next));
+            if (!await ShowDialog("Change Character ID", panel, confirm) || change.Parsed() is not int next) return;
+            change.to = next;
+            var newPath = await RunBusy($"Moving {package.Name} to {next}…", change.ChangeId);
             Refresh();
             if (newPath is not null)
             {
                 // Picks the mod at the moved file's new path. If none matches, the previous
                 // selection is kept.
-                selected = library?.Mods.FirstOrDefault(m => Equals(m.File, newPath)) ?? selected;
+                change.path = newPath;
+                selected = library?.Mods.FirstOrDefault(change.IsAtPath) ?? selected;
                 RebuildInstalled();
                 SetStatus($"{package.Name} now uses {(forms == 1 ? $"ID {next}" : $"IDs {Moved(package, next)}")}.", SuccessBrush);
             }

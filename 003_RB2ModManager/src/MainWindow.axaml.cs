@@ -31,11 +31,11 @@ public sealed partial class MainWindow : Window
     Control? browsePage;
     Button? browseTab;
     readonly StackPanel browseList = new() { Spacing = 4, Margin = new Thickness(6) };
-    readonly Border browseDetail;
-    readonly TextBox browseSearch;
-    readonly ComboBox browseCategory, browseSort;
-    readonly CheckBox browseOther;
-    readonly TextBlock browseCount;
+    readonly Border browseDetail = new();
+    readonly TextBox browseSearch = new();
+    readonly ComboBox browseCategory = new(), browseSort = new();
+    readonly CheckBox browseOther = new();
+    readonly TextBlock browseCount = new();
     readonly List<GbMod> browseMods = [];
     readonly Dictionary<int, List<GbFile>> browseFiles = [];
     readonly Dictionary<int, List<string>> browseRb2 = [];
@@ -63,30 +63,227 @@ public sealed partial class MainWindow : Window
     bool gameRunning, rebuilding;
     readonly Dictionary<string, Bitmap> previews = new();
     Dictionary<string, List<(ReplaceMod, List<string>)>>? replaceClashes;
-    List<ModUpdate>? updates;
+    List<ModUpdate>? updates = [];
     bool checkingUpdates;
     Button? updatesButton;
 
     // ===== ui =====
     readonly StackPanel modList = new() { Spacing = 6, Margin = new Thickness(6) };
-    readonly TextBox search;
-    readonly TextBlock modCount;
+    readonly TextBox search = new();
+    readonly TextBlock modCount = new();
     readonly Dictionary<string, IImage> faces = new();   // character flag art, cached for the session
-    readonly Border detailHost;
-    readonly ComboBox sortBox;
-    readonly TextBlock statusText, gameText;
-    readonly Border runningBanner;
-    readonly Grid overlay;
-    readonly Panel pageHost;
+    readonly Border detailHost = new();
+    readonly ComboBox sortBox = new();
+    readonly TextBlock statusText = new(), gameText = new();
+    readonly Border runningBanner = new();
+    readonly Grid overlay = new();
+    readonly Panel pageHost = new();
     Control? installedPage, idsPage, noGamePage;
     Button? installedTab, idsTab;
     Button? addButton, playButton;
     TaskCompletionSource<bool>? dialogResult;
     readonly CancellationTokenSource closing = new();
 
+    /// <summary>
+    /// The whole window: the title with the game folder, the tabs and the main buttons, the
+    /// running banner, the pages, the status line, and the layer the questions show on.
+    /// </summary>
+    Control BuildShell()
+    {
+        Grid root = new()
+        {
+            RowDefinitions = new() { new(GridLength.Auto), new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) },
+            Margin = new Thickness(18)
+        };
+
+        Grid top = new()
+        {
+            ColumnDefinitions = new() { new(GridLength.Star), new(GridLength.Auto) },
+            RowDefinitions = new() { new(GridLength.Auto), new(GridLength.Auto) },
+            Margin = new Thickness(0, 0, 0, 14)
+        };
+        gameText.FontSize = 12;
+        gameText.Foreground = MutedBrush;
+        gameText.TextTrimming = TextTrimming.CharacterEllipsis;
+        top.Children.Add(new StackPanel
+        {
+            Spacing = 2,
+            VerticalAlignment = VerticalAlignment.Center,
+            Children =
+            {
+                new TextBlock { Text = "Raging Blast 2 Mod Manager", FontSize = 22, FontWeight = FontWeight.SemiBold },
+                gameText
+            }
+        });
+        StackPanel tabs = new() { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 14, 0, 0) };
+        Button Tab(string text, string key)
+        {
+            Button tab = new() { Content = text, Height = 38, Padding = new Thickness(16, 6), CornerRadius = new CornerRadius(8, 8, 0, 0), FontSize = 14 };
+            tab.Click += (_, _) => ShowPage(key);
+            tabs.Children.Add(tab);
+            return tab;
+        }
+        installedTab = Tab("Installed", "installed");
+        idsTab = Tab("IDs", "ids");
+        browseTab = Tab("Browse GameBanana", "browse");
+        Grid.SetRow(tabs, 1);
+        Grid.SetColumnSpan(tabs, 2);
+        top.Children.Add(tabs);
+        StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
+        actions.Children.Add(BuildUpdatesButton());
+        Button modsFolder = GhostButton("Mods Folder", Icons.Folder, (_, _) => OpenModsFolder());
+        ToolTip.SetTip(modsFolder, "Opens the game's Mods folder");
+        actions.Children.Add(modsFolder);
+        Button addFolder = GhostButton("Add Folder", Icons.Folder, (_, _) => AddFolderClicked());
+        ToolTip.SetTip(addFolder, "Adds every mod in a folder: .rb2mod files, archives and model files");
+        actions.Children.Add(addFolder);
+        addButton = PrimaryButton("Add Mod", Icons.Add, (_, _) => AddClicked());
+        ToolTip.SetTip(addButton, "A .rb2mod file or an archive (Ctrl+O), or drop it on the window");
+        actions.Children.Add(addButton);
+        playButton = PrimaryButton("Play", Icons.Play, (_, _) => PlayClicked());
+        actions.Children.Add(playButton);
+        Grid.SetColumn(actions, 1);
+        top.Children.Add(actions);
+        root.Children.Add(top);
+
+        runningBanner.IsVisible = false;
+        runningBanner.Background = new SolidColorBrush(Color.FromArgb(60, 255, 196, 92));
+        runningBanner.BorderBrush = WarningBrush;
+        runningBanner.BorderThickness = new Thickness(0.8);
+        runningBanner.CornerRadius = new CornerRadius(8);
+        runningBanner.Padding = new Thickness(14, 8);
+        runningBanner.Margin = new Thickness(0, 0, 0, 12);
+        runningBanner.Child = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Children =
+            {
+                IconPath(Icons.Warning, 16, WarningBrush),
+                Text("Raging Blast 2 is running: mods can't be added, turned on or off, removed or renumbered until it is closed.", 13, WarningBrush)
+            }
+        };
+        Grid.SetRow(runningBanner, 1);
+        root.Children.Add(runningBanner);
+
+        installedPage = BuildInstalledPage();
+        idsPage = BuildIdsPage();
+        browsePage = BuildBrowsePage();
+        noGamePage = BuildNoGamePage();
+        pageHost.Children.Add(installedPage);
+        pageHost.Children.Add(idsPage);
+        pageHost.Children.Add(browsePage);
+        pageHost.Children.Add(noGamePage);
+        Grid.SetRow(pageHost, 2);
+        root.Children.Add(pageHost);
+
+        statusText.FontSize = 12.5;
+        statusText.Foreground = MutedBrush;
+        statusText.TextTrimming = TextTrimming.CharacterEllipsis;
+        statusText.Margin = new Thickness(2, 10, 0, 0);
+        Grid.SetRow(statusText, 3);
+        root.Children.Add(statusText);
+
+        // The question layer covers the whole window, above everything else.
+        overlay.IsVisible = false;
+        overlay.Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0));
+        overlay.Margin = new Thickness(-18);
+        Grid.SetRowSpan(overlay, 4);
+        root.Children.Add(overlay);
+        return root;
+    }
+
+    /// <summary>The installed list with its search box, sort box and count, and the detail pane of the selected mod.</summary>
+    Control BuildInstalledPage()
+    {
+        Grid page = new() { ColumnDefinitions = new() { new(GridLength.Star), new(new GridLength(400)) } };
+        Grid left = new() { RowDefinitions = new() { new(GridLength.Auto), new(GridLength.Star) } };
+        Grid bar = new()
+        {
+            ColumnDefinitions = new() { new(GridLength.Star), new(GridLength.Auto), new(GridLength.Auto) },
+            Margin = new Thickness(0, 0, 0, 8)
+        };
+        search.Watermark = "Search mods…";
+        search.Height = 36;
+        search.FontSize = 14;
+        search.VerticalContentAlignment = VerticalAlignment.Center;
+        search.TextChanged += (_, _) => RebuildInstalled();
+        bar.Children.Add(search);
+        sortBox.ItemsSource = SortChoices.Select(s => "Sort: " + s).ToList();
+        sortBox.SelectedIndex = 0;
+        sortBox.Height = 36;
+        sortBox.MinWidth = 170;
+        sortBox.Margin = new Thickness(8, 0, 0, 0);
+        sortBox.SelectionChanged += (_, _) => RebuildInstalled();
+        Grid.SetColumn(sortBox, 1);
+        bar.Children.Add(sortBox);
+        modCount.FontSize = 13;
+        modCount.Opacity = 0.7;
+        modCount.VerticalAlignment = VerticalAlignment.Center;
+        modCount.Margin = new Thickness(14, 0, 4, 0);
+        Grid.SetColumn(modCount, 2);
+        bar.Children.Add(modCount);
+        left.Children.Add(bar);
+
+        Grid heading = ModRowGrid();
+        heading.Margin = new Thickness(9, 8, 6, 2);
+        foreach (var (column, title) in new[] { (2, "MOD"), (3, "IDS"), (4, "AUTHOR"), (5, "VERSION") })
+            AddCell(heading, column, new TextBlock { Text = title, FontSize = 10.5, LetterSpacing = 1.2, FontWeight = FontWeight.SemiBold, Foreground = MutedBrush });
+        Grid list = new() { RowDefinitions = new() { new(GridLength.Auto), new(GridLength.Star) } };
+        list.Children.Add(heading);
+        ScrollViewer scroll = new() { Content = modList };
+        Grid.SetRow(scroll, 1);
+        list.Children.Add(scroll);
+        Border listHost = new() { Background = PanelBrush, BorderBrush = PanelBorderBrush, BorderThickness = new Thickness(0.65), CornerRadius = new CornerRadius(10), ClipToBounds = true, Child = list };
+        Grid.SetRow(listHost, 1);
+        left.Children.Add(listHost);
+        page.Children.Add(left);
+        detailHost.Margin = new Thickness(14, 0, 0, 0);
+        Grid.SetColumn(detailHost, 1);
+        page.Children.Add(detailHost);
+        return page;
+    }
+
+    /// <summary>What shows when no game folder was found: a way to pick it.</summary>
+    Control BuildNoGamePage()
+    {
+        StackPanel stack = new() { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 520 };
+        stack.Children.Add(IconPath(Icons.Folder, 44, AccentHotBrush));
+        stack.Children.Add(new TextBlock { Text = "Where is Raging Blast 2?", FontSize = 22, FontWeight = FontWeight.SemiBold, HorizontalAlignment = HorizontalAlignment.Center });
+        stack.Children.Add(new TextBlock
+        {
+            Text = "The Mod Manager works on the game's own folder, the one with Raging Blast 2.exe and the Modloader folder. Put it there, or choose the folder.",
+            Opacity = 0.7,
+            TextWrapping = TextWrapping.Wrap,
+            TextAlignment = TextAlignment.Center
+        });
+        Button choose = PrimaryButton("Choose Folder", Icons.Folder, (_, _) => ChooseGameClicked());
+        choose.HorizontalAlignment = HorizontalAlignment.Center;
+        stack.Children.Add(choose);
+        return stack;
+    }
+
+    /// <summary>
+    /// Reads the game folder again: the library, the ID map and the replacement clashes, then
+    /// every list. The selected mod stays selected, found again by its path.
+    /// </summary>
+    void Refresh()
+    {
+        string? keep = selected?.Path;
+        library = game == null ? null : ModLibrary.Scan(game);
+        map = library == null ? null : CharacterIds.Map(library);
+        ReadReplaceClashes();
+        selected = library?.Mods.FirstOrDefault(m => string.Equals(m.Path, keep, StringComparison.OrdinalIgnoreCase));
+        gameText.Text = game?.Root ?? "No game folder";
+        ShowPage(page);
+        ShowUpdatesButton();
+        RebuildInstalled();
+        RebuildIds();
+    }
+
     Control BuildBrowsePage()
     {
-        Grid page = new() { ColumnDefinitions = new() { new(GridLength.Star), new(400) } };
+        Grid page = new() { ColumnDefinitions = new() { new(GridLength.Star), new(new GridLength(400)) } };
         Grid left = new() { RowDefinitions = new() { new(GridLength.Auto), new(GridLength.Star) } };
         Grid bar = new()
         {
@@ -308,9 +505,9 @@ public sealed partial class MainWindow : Window
         if (game == null || library == null) return [];
         // Archive mods are matched by file name and replace mods by folder name, with case ignored
         // in both.
-        var files = library.Mods.Where(m => m.Source == ModSource.GameBananaArchive)
+        var files = library.Mods.Where(m => m.Source == ModSource.Package)
             .Select(m => Path.GetFileName(m.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var folders = library.Mods.Where(m => m.Source == ModSource.GameBananaReplace)
+        var folders = library.Mods.Where(m => m.Source == ModSource.Replace)
             .Select(m => m.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Each recorded download maps its file back to a GameBanana mod id. Downloads of kind
         // "replace" are checked against folders and all others against archive files.
