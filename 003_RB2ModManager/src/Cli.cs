@@ -197,7 +197,7 @@ public static class Cli
             }
         }
         catch (Exception e) when (e is InvalidOperationException or InvalidDataException or IOException
-            or UnauthorizedAccessException or FormatException)
+            or UnauthorizedAccessException or FormatException or SharpCompress.Common.SharpCompressException)
         {
             Console.Error.WriteLine("Error: " + e.Message);
             return 1;

@@ -250,7 +250,9 @@ public sealed partial class MainWindow : Window {
 		T? result = default;
 		try {
 			result = await Task.Run(work);
-		} catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or IOException or UnauthorizedAccessException or JsonException) {
+		} catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or IOException or UnauthorizedAccessException or JsonException
+			// SharpCompress says so when a download is no archive it can open.
+			or SharpCompress.Common.SharpCompressException) {
 			failure = ex.Message;
 		}
 		overlay.IsVisible = false;
