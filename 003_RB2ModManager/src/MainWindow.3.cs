@@ -264,6 +264,8 @@ public sealed partial class MainWindow : Window
             if (Program.OneClickLink is { } waiting) OneClickInstall(waiting);
         };
         Closed += (_, _) => timer.Stop();
+        // Coming back to the window shows at once whether the game was started or closed meanwhile.
+        Activated += (_, _) => CheckRunning();
         KeyDown += OnKeyDown;
         StartOneClick();
 
