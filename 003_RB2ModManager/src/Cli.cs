@@ -283,7 +283,7 @@ public static class Cli
             }
         }
         catch (Exception e) when (e is HttpRequestException or InvalidDataException
-            or TaskCanceledException or IOException)
+            or TaskCanceledException or IOException or System.Text.Json.JsonException)
         {
             Console.Error.WriteLine("Error: " + e.Message);
             return 1;
