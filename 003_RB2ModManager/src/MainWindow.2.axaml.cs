@@ -98,7 +98,9 @@ public sealed partial class MainWindow : Window {
 		var installed = new List<string>();
 		var notes = new List<string>();
 		foreach (var state in states) {
-			// Planned again on the mods as they are now, so two files bringing one ID don't both take it.
+			// Planned again on the mods as they are now, so two files bringing one ID don't both take it;
+			// the window itself is refreshed once, below.
+			if (installed.Count > 0) library = ModLibrary.Scan(game);
 			state.steps = ModActions.Plan(library!, state.info, replacing);
 			if (await RunBusy($"Installing {state.info.Name}…", state.Install) is not { } done) continue;
 			notes.AddRange(done);
@@ -106,7 +108,6 @@ public sealed partial class MainWindow : Window {
 			if (source is { } src)
 				try { ModDownloads.Record(game, Path.GetFileName(state.installedPath), state.info.Name, src.Mod, src.File); }
 				catch (IOException) { }
-			Refresh();
 		}
 		// What an update takes the place of goes to Mods\Removed once the new files are in.
 		var game0 = game;
