@@ -85,7 +85,8 @@ public sealed class ActionTests : IDisposable
         Open(GameFolder.Zip(pack, folder.In("Pride Troopers.zip")));
         await Until(() => Texts().Contains("Install 2 Mods"));
         Click(Button("Install"));
-        await Until(() => File.Exists(Mod("Toppo.rb2mod")));
+        // The status line comes once both are in: a file moved to a free ID exists under its old ID first.
+        await Until(() => Texts().Any(t => t.Contains("Toppo installed.")));
         Assert.Equal([101, 190], new[] { IdOf("Jiren.rb2mod"), IdOf("Toppo.rb2mod") }.Order());
     }
 
