@@ -357,9 +357,10 @@ public static class ModActions
 	public static void Renumber(string folder, int from, int to)
 	{
 		var map = new Dictionary<int, int>();
-		// Only ids of 100 or more move; each moved id is recorded in map so later passes rename
-		// just what moved. Example: from 120 to 305, id 121 becomes 306 and 12 stays 12.
-		int map_(int id) => id < 100 ? id : map[id] = id + to - from;
+		// Ids from the character's own id up move, and all ids of 100 or more; each moved id is
+		// recorded in map so later passes rename just what moved. Example: from 120 to 305, id 121
+		// becomes 306 and 12 stays 12; from 50 to 101, id 50 becomes 101.
+		int map_(int id) => id < Math.Min(from, 100) ? id : map[id] = id + to - from;
 
 		// Presentation ids move by the same amount, when they stay in range.
 		var delta = to - from;

@@ -184,7 +184,7 @@ Dictionary<string, object?> Record(Mod m) => new()
     ["_idRow"] = m.Id,
     ["_sModelName"] = "Mod",
     ["_sName"] = m.Name,
-    ["_sProfileUrl"] = $"{site}/mods/{m.Id}",
+    ["_sProfileUrl"] = $"https://gamebanana.com/mods/{m.Id}",
     ["_aSubmitter"] = new { _sName = m.Info.Submitter ?? "" },
     ["_aRootCategory"] = new { _idRow = m.CategoryId, _sName = m.Category },
     ["_sVersion"] = m.Info.Version ?? "",

@@ -49,6 +49,16 @@ public sealed class ModJobsTests : IDisposable
         Assert.Equal(Path.Combine(t.Game.Mods, "Broly.rb2mod"), installed);
         Assert.Equal([101, 102], Rb2ModFile.Read(installed).Packages[0].Forms.Select(f => f.Id));
         Assert.True(File.Exists(file));
+
+        // A character on the game's own IDs moves whole: its JSON, its forms and its file names.
+        var cell = TestGame.Rb2Mod(Path.Combine(t.Root, "in", "Cell.rb2mod"), "Cell", "050_Cell", [50]);
+        ModActions.Install(t.Scan(), cell, ModActions.Plan(t.Scan(), Rb2ModFile.Read(cell)), out var moved);
+        var package = Rb2ModFile.Read(moved).Packages.Single();
+        Assert.True(package.Id > 100);
+        Assert.Equal([package.Id], package.Forms.Select(f => f.Id));
+        using var zip = ZipFile.OpenRead(moved);
+        Assert.Contains(zip.Entries, e => e.FullName == $"Characters/{package.Folder}/Forms/{package.Id}_Base/model_{package.Id}.zpak");
+        Assert.DoesNotContain(CharacterIds.Map(t.Scan()), s => s.Worst == IssueLevel.Error);
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public sealed class TestGame : IDisposable
             id = forms[0], name,
             forms = forms.Select(f => new { id = f, name = $"Form {f}" }),
         }));
-        Text(zip, $"Characters/{folder}/Forms/{forms[0]}_Base/model_{forms[0]}.zpak", "model");
+        Text(zip, $"Characters/{folder}/Forms/{forms[0]:000}_Base/model_{forms[0]:000}.zpak", "model");
         return file;
     }
 
