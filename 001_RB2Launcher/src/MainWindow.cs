@@ -1103,6 +1103,7 @@ public sealed partial class MainWindow : Window
         {
             updating = false;
             updateProgress.IsVisible = false;
+            updateButton.IsVisible = true;
             ShowUpdate(false, true);
             playButton.IsEnabled = true;
             SetStatus("The update was not installed", WarningBrush);

@@ -679,6 +679,8 @@ public static class UpdateService
             {
                 // The whole package is extracted to staging before any game file changes. A
                 // corrupt archive or an unsafe path therefore fails with nothing to roll back.
+                // Staging exists even when every entry is skipped.
+                Directory.CreateDirectory(staging);
                 using (var zip = ZipFile.OpenRead(zipPath))
                 {
                     foreach (var entry in zip.Entries)
@@ -883,8 +885,9 @@ public static class UpdateService
             lines.RemoveAt(lines.Count - 1);
         var sectionStart = 0;
         var sectionEnd = lines.Count;
-        // With an empty section no header is searched, and every line in the file counts as the
-        // section.
+        // With an empty section the lines before the first header count as the section.
+        if (section.Length == 0 && lines.FindIndex(l => l.TrimStart().StartsWith('[')) is var first and >= 0)
+            sectionEnd = first;
         if (section.Length > 0)
         {
             var header = lines.FindIndex(l => l.Trim().Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase));
@@ -957,7 +960,7 @@ public static class UpdateService
             // The "game" action needs a package path as its second argument.
             if (action.Length >= 2 && action[0] == "game")
                 ApplyGamePackageAsync(action[1], manifest.Game!).GetAwaiter().GetResult();
-            if (action.Length >= 1)
+            if (action.Length >= 1 && action[0] == "launcher" || action.Length >= 2 && action[0] == "game")
                 lines.Add("applied");
             if (action.Length >= 1)
                 lines.Add($"game old after: {GameIsOld(manifest).GetAwaiter().GetResult()}");

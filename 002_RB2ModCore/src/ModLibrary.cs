@@ -74,9 +74,9 @@ public sealed class ModLibrary
             library.Mods.Add(new InstalledMod
             {
                 Path = folder, Source = ModSource.WorkingFolder, Enabled = true,
-                Info = new ModInfo(folder, info.Name, "",
+                Info = new ModInfo(folder, info.Name, "", "",
                     "A working folder (Modloader\\Characters): the Raging Blast Engine edits it.",
-                    "", "", [info], null),
+                    "", [info], null),
             });
 
         /* A replacement has no metadata inside: its name is its own and its image is the
@@ -112,8 +112,7 @@ public sealed class ModLibrary
         {
             var name = System.IO.Path.GetFileName(folder);
             // Only folders named like "NNN_Name" count: at least four characters, starting with a
-            // digit. The parse further down still fails on names like "1ab_x", which are skipped
-            // when there is no character.json and throw when there is one.
+            // digit. Names like "1ab_x" are skipped unless their character.json gives the id.
             if (name.Length < 4 || !char.IsAsciiDigit(name[0])) continue;
             var json = System.IO.Path.Combine(folder, "character.json");
 
@@ -159,7 +158,8 @@ public sealed class ModLibrary
 
             // The "id" in character.json wins; otherwise the folder's first three characters are
             // parsed.
-            var characterId = Rb2ModFile.Int(meta["id"]) ?? int.Parse(name[..3]);
+            if ((Rb2ModFile.Int(meta["id"]) ?? (int.TryParse(name[..3], out var folderNumber) ? folderNumber : null)) is not { } characterId)
+                continue;
             yield return (folder, new PackageInfo("character", name, characterId,
                 Rb2ModFile.Text(meta["name"]) ?? name, false, Rb2ModFile.Forms(meta, characterId)));
         }

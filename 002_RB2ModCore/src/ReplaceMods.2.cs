@@ -59,9 +59,9 @@ public static class ReplaceMods
     /// tag dropped.</summary>
     public static string Key(string fileName)
     {
-        // Run after NormalName so the "-i" tags are already "_i"; the "000000__" prefix must go
-        // first, since a six-digit prefix would block the "^\d{3}_" costume pattern in Describe.
-        string s = Regex.Replace(NormalName(fileName), @"^\d{6}__", "");
+        // The "000000__" prefix goes before NormalName, since a six-digit prefix would block its
+        // anchored slot-digit rule and the "^\d{3}_" costume pattern in Describe.
+        string s = NormalName(Regex.Replace(fileName, @"^\d{6}__", ""));
         s = s.ToLowerInvariant();
         // Two files differing only by platform tag count as one replaced file, so "x_ps3_a.pak"
         // and "x_pc_a.pak" clash.

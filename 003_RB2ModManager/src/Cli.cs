@@ -86,31 +86,38 @@ public static class Cli
                     var isAlreadyFolder = Directory.Exists(archive);
                     var folderSource = isAlreadyFolder ? Path.GetFullPath(archive)
                         : Path.Combine(Path.GetTempPath(), "rb2mm_" + Guid.NewGuid().ToString("N")[..8]);
-                    if (!isAlreadyFolder) ReplaceMods.ExtractAll(args[2], folderSource);
-                    var rscan = ReplaceMods.Scan(folderSource,
-                        isAlreadyFolder ? ReplaceMods.LocalFolderName(game, folderSource)
-                                        : ReplaceMods.FolderName(Path.GetFileNameWithoutExtension(args[2])), isAlreadyFolder);
-                    for (var i = 0; i < rscan.Units.Count; i++)
-                        Console.WriteLine($"  [{i}] {rscan.Units[i].Name}: "
-                            + $"{rscan.Units[i].Files.Count} files, replaces {rscan.Units[i].Summary}");
-                    foreach (var line in rscan.Skipped) Console.WriteLine("  left out: " + line);
-                    // Indexes come comma-separated as they were printed above, e.g. "0,2"; a
-                    // non-number throws FormatException, which leaves with code 1.
-                    var chosen = args.Length > 3
-                        ? args[3].Split(',').Select(int.Parse).ToList() : new();
-                    // With no choice given, units are taken in order and each one is skipped if it
-                    // shares a key with one already taken, so the first of any clashing group
-                    // wins.
-                    if (chosen.Count == 0)
+                    try
+                    {
+                        if (!isAlreadyFolder) ReplaceMods.ExtractAll(args[2], folderSource);
+                        var rscan = ReplaceMods.Scan(folderSource,
+                            isAlreadyFolder ? ReplaceMods.LocalFolderName(game, folderSource)
+                                            : ReplaceMods.FolderName(Path.GetFileNameWithoutExtension(args[2])), isAlreadyFolder);
                         for (var i = 0; i < rscan.Units.Count; i++)
-                            if (!chosen.Any(p => rscan.Units[p].Keys
-                                .Intersect(rscan.Units[i].Keys).Any())) chosen.Add(i);
-                    foreach (var i in chosen)
-                        Console.WriteLine("installed " + ReplaceMods.Install(game, rscan.Units[i]));
-                    // The temp folder is only removed on success; an exception before this line
-                    // leaves it behind.
-                    if (!isAlreadyFolder) Directory.Delete(folderSource, true);
-                    return 0;
+                            Console.WriteLine($"  [{i}] {rscan.Units[i].Name}: "
+                                + $"{rscan.Units[i].Files.Count} files, replaces {rscan.Units[i].Summary}");
+                        foreach (var line in rscan.Skipped) Console.WriteLine("  left out: " + line);
+                        // Indexes come comma-separated as they were printed above, e.g. "0,2"; a
+                        // non-number throws FormatException, which leaves with code 1.
+                        var chosen = args.Length > 3
+                            ? args[3].Split(',').Select(int.Parse).ToList() : new();
+                        // With no choice given, units are taken in order and each one is skipped if it
+                        // shares a key with one already taken, so the first of any clashing group
+                        // wins.
+                        if (chosen.Count == 0)
+                            for (var i = 0; i < rscan.Units.Count; i++)
+                                if (!chosen.Any(p => rscan.Units[p].Keys
+                                    .Intersect(rscan.Units[i].Keys).Any())) chosen.Add(i);
+                        // An index past the listed parts is refused before anything is installed.
+                        if (chosen.Any(i => i < 0 || i >= rscan.Units.Count)) return Usage();
+                        foreach (var i in chosen)
+                            Console.WriteLine("installed " + ReplaceMods.Install(game, rscan.Units[i]));
+                        return 0;
+                    }
+                    finally
+                    {
+                        // The temp folder is removed whether the install succeeded or not.
+                        if (!isAlreadyFolder && Directory.Exists(folderSource)) Directory.Delete(folderSource, true);
+                    }
                 case "updates":
                 {
                     var client = new GameBananaClient();
@@ -197,7 +204,8 @@ public static class Cli
             }
         }
         catch (Exception e) when (e is InvalidOperationException or InvalidDataException or IOException
-            or UnauthorizedAccessException or FormatException or SharpCompress.Common.SharpCompressException)
+            or UnauthorizedAccessException or FormatException or SharpCompress.Common.SharpCompressException
+            or HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Console.Error.WriteLine("Error: " + e.Message);
             return 1;

@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
             // "Nothing the Mod Manager can install." rather than "Checking…" forever.
             inside[file.Id] = [.. await banana.ArchiveContents(file.Id)];
         }
-        catch (HttpRequestException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
             inside[file.Id] = [];
         }

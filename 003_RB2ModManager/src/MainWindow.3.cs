@@ -210,11 +210,11 @@ public sealed partial class MainWindow : Window
             Text = "Their forms, pictures and transformations move with them. The old files are kept in Mods\\Removed.",
             FontSize = 12, Opacity = 0.6, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
         });
-        if (!await ShowDialog("Organize All IDs", body, "Organize", Icons.Hash, false)) return;
-
         // Captured before the await so the move runs against the install the plan was made for,
         // even if the game field changes during the dialog.
         var install = game;
+        if (!await ShowDialog("Organize All IDs", body, "Organize", Icons.Hash, false)) return;
+
         // Refresh runs whether or not the move succeeded, so the list shows whatever state the
         // files ended up in. Success is reported only when RunBusy returns a result.
         var moved = await RunBusy($"Moving {moves.Count} character{plural}…", () => ModActions.Organize(install, moves));
@@ -252,13 +252,13 @@ public sealed partial class MainWindow : Window
         // Polls every 2 seconds at background priority, so the running state the edit buttons read
         // stays current. The timer starts on Opened and stops on Closed.
         var timer = new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => CheckRunning());
-        Opened += (_, _) =>
+        Opened += async (_, _) =>
         {
             timer.Start();
             CheckRunning();
             // Files passed on the command line are installed only after the window is shown, so
-            // install dialogs have an open owner.
-            if (openFiles.Count > 0) InstallAny(openFiles);
+            // install dialogs have an open owner, and before the update check and a waiting link.
+            if (openFiles.Count > 0) await InstallAny(openFiles);
             CheckUpdates(false);
             // The app was already running when the browser handed it a GameBanana link.
             if (Program.OneClickLink is { } waiting) OneClickInstall(waiting);

@@ -100,8 +100,8 @@ public sealed partial class MainWindow
         if (!await ShowDialog(source is { } s ? "Install " + s.Mod.Name : "Install Replacement Mod", panel, confirm)) return 0;
         var units = picker.units = boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Unit).ToList();
         picker.keysChosen = units.SelectMany(u => u.Keys).ToHashSet();
-        // The list of mods to turn off is taken from those enabled when the dialog opened, not
-        // recomputed after the user's picks.
+        // The mods to turn off are those enabled when the dialog opened that share a file with the
+        // chosen parts.
         var off = picker.off = turnOff.IsChecked == true ? installed.Where(picker.IsClashing).ToList() : new List<ReplaceMod>();
         // The field is copied before the background call so the install keeps using this game even
         // if the field changes while it runs.
@@ -124,8 +124,8 @@ public sealed partial class MainWindow
                 // rest from getting their source and preview.
                 try
                 {
-                    ModDownloads.Record(game, unit.Name, unit.Name, src.Mod, src.File, "replace");
-                    if (preview is not null) ReplaceMods.SavePreview(game, unit.Name, preview);
+                    ModDownloads.Record(picker.game0, unit.Name, unit.Name, src.Mod, src.File, "replace");
+                    if (preview is not null) ReplaceMods.SavePreview(picker.game0, unit.Name, preview);
                 }
                 catch (IOException) { }
             }

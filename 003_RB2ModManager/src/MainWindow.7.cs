@@ -111,13 +111,13 @@ namespace RB2ModManager
 
             public WindowHandlers handlers;
 
-            internal void OnOpened(object? b, EventArgs c)
+            internal async void OnOpened(object? b, EventArgs c)
             {
                 timer.Start();
                 handlers.window.CheckRunning();
                 // Files passed at start-up are installed before the update check and any one-click
                 // link.
-                if (handlers.openFiles.Count > 0) handlers.window.InstallAny(handlers.openFiles);
+                if (handlers.openFiles.Count > 0) await handlers.window.InstallAny(handlers.openFiles);
                 handlers.window.CheckUpdates(false);
                 var link = Program.OneClickLink;
                 if (link != null) handlers.window.OneClickInstall(link);

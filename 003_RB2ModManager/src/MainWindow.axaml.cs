@@ -461,7 +461,8 @@ public sealed partial class MainWindow : Window
                                 if (file.IsArchive && ReplaceMods.HasAssets(await banana.ArchiveContents(file.Id, cancel.Token)))
                                     replace = true;
                             }
-                            catch (HttpRequestException) { }
+                            catch (Exception e) when (e is HttpRequestException
+                                || e is TaskCanceledException && !cancel.IsCancellationRequested) { }
                         }
                         // The badge data is touched only on the UI thread. The mods are checked in
                         // parallel, and these collections are plain dictionaries and sets.

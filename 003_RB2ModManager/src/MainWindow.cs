@@ -238,6 +238,8 @@ public sealed partial class MainWindow
       || wired is TaskCanceledException || wired is InvalidDataException || wired is JsonException)
     {
       SetStatus("Couldn't read " + mod.Name + " on GameBanana: " + wired.Message, WarningBrush);
+      // Files already listed for the mod stay; otherwise the pane says "No files." instead of "Reading…".
+      browseFiles.TryAdd(mod.Id, []);
     }
     // Rebuilding runs after both success and a caught failure, so the "Checking…" and "Reading…"
     // states are replaced either way. Exceptions of other kinds are not caught here.

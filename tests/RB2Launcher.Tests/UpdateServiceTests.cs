@@ -106,6 +106,18 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(root, ".update_tmp")));
     }
 
+    // A package whose entries are all skipped still applies its delete list.
+    [Fact]
+    public async Task PackageOfSkippedEntriesStillDeletes()
+    {
+        Write("old.txt", "old");
+        byte[] zip = Zip(("SaveData/slot.sav", "theirs"));
+        string file = Path.Combine(root, "RB2_Update_1.1.zip");
+        File.WriteAllBytes(file, zip);
+        await UpdateService.ApplyAsync(Game(zip, "[\"old.txt\"]", "[]"), root, file, root, new Sync(_ => { }));
+        Assert.False(File.Exists(Path.Combine(root, "old.txt")));
+    }
+
     // A package that fails leaves the game as it was: not a zip, a zip whose delete list turns
     // unsafe after files were replaced, a file that is not the published one.
     [Theory]

@@ -18,6 +18,8 @@ public sealed class ModJobsTests : IDisposable
         File.WriteAllText(Path.Combine(t.Game.Mods, "Broken.rb2mod"), "not a zip");
         var working = Directory.CreateDirectory(Path.Combine(t.Game.WorkingFolders, "140_Gohan")).FullName;
         File.WriteAllText(Path.Combine(working, "character.json"), """{ "id": 140, "name": "Gohan", }""");
+        var unnumbered = Directory.CreateDirectory(Path.Combine(t.Game.WorkingFolders, "1ab_x")).FullName;
+        File.WriteAllText(Path.Combine(unnumbered, "character.json"), """{ "name": "X" }""");
         var replacement = Directory.CreateDirectory(Path.Combine(t.Game.WorkingFolders, "Blue Goku")).FullName;
         File.WriteAllText(Path.Combine(replacement, "039_goku_1_2p.zpak"), "x");
         var roster = Directory.CreateDirectory(Path.Combine(t.Game.Rb1Roster, "150_Raditz")).FullName;

@@ -119,6 +119,7 @@ public sealed class ActionTests : IDisposable
     [AvaloniaFact]
     public async Task The_replacement_dialog_keeps_parts_sharing_a_file_apart_and_turns_off_the_clashing_mods()
     {
+        GameFolder.Asset(Path.Combine(folder.Characters, "Piccolo", "041_piccolo_1_1p.pak"));
         Open(folder.Costumes());
         await Until(() => Texts().Contains("Install Replacement Mod"));
         Assert.Equal((true, false, true), (Box("Blue").IsChecked, Box("Red").IsChecked, Box("Vegeta").IsChecked));

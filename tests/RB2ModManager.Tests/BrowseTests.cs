@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -237,6 +238,23 @@ public sealed class BrowseTests : IDisposable
         Assert.False(File.Exists(Mod(site.Mods.SelectMany(m => m.Files).Single(f => f.Id == file).Name)));
     }
 
+    // An archive listing that times out costs that mod its badge only, and its card stops checking.
+    [AvaloniaFact]
+    public async Task A_listing_that_times_out_leaves_the_page_and_the_card_usable()
+    {
+        site.Stall = 201;
+        Open();
+        var banana = typeof(MainWindow).GetField("banana", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        ((HttpClient)typeof(GameBananaClient).GetField("http", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(banana)!)
+            .Timeout = TimeSpan.FromSeconds(1);
+        Click(Button("Browse GameBanana"));
+        await Until(() => Texts().Contains("Ready to install") && !Texts().Contains("Checking…"));
+        Assert.DoesNotContain(Texts(), t => t.StartsWith("Couldn't reach GameBanana"));
+        window.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == "Show mods the Mod Manager can't install").IsChecked = true;
+        Pick("Red Costume");
+        await Until(() => Texts().Contains("Nothing the Mod Manager can install."));
+    }
+
     [AvaloniaFact]
     public async Task An_unreachable_site_says_so_and_try_again_loads_the_list()
     {
@@ -338,6 +356,10 @@ public sealed class BrowseTests : IDisposable
         var output = Run("updates", folder.Game).Out;
         Assert.Contains("Vegito.rb2mod (rb2mod, file 2001) -> Vegito_v2.rb2mod (2002,", output);
         Assert.Contains("Goku Costume (replace, file 2101) -> costume2.zip (2102,", output);
+        site.Down = true;
+        var (code, _, error) = Run("updates", folder.Game);
+        Assert.Equal(1, code);
+        Assert.StartsWith("Error: ", error);
     }
 
     [Fact]
@@ -362,7 +384,7 @@ public sealed class BrowseTests : IDisposable
         readonly CancellationTokenSource end = new();
         readonly List<string> asked = [];
         public readonly List<Item> Mods = [];
-        public int Stall, WrongMd5;   // the file whose download stops halfway, the file listed with another MD5
+        public int Stall, WrongMd5;   // the file whose download and listing stop halfway, the file listed with another MD5
         public bool Html, Down;       // answers a web page instead of JSON; answers nothing but 404
 
         public Site()
@@ -413,7 +435,7 @@ public sealed class BrowseTests : IDisposable
             var head = body == null ? "404 Not Found" : "200 OK";
             await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {head}\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n"));
             if (body == null) return;
-            if (file?.Id == Stall && path[0] == "dl")
+            if (file?.Id == Stall)
             {
                 await stream.WriteAsync(body.AsMemory(0, body.Length / 2));
                 await Task.Delay(Timeout.Infinite, end.Token);
