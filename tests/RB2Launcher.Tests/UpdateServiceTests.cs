@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia.Controls;
@@ -116,6 +117,24 @@ public sealed class UpdateServiceTests : IDisposable
         File.WriteAllBytes(file, zip);
         await UpdateService.ApplyAsync(Game(zip, "[\"old.txt\"]", "[]"), root, file, root, new Sync(_ => { }));
         Assert.False(File.Exists(Path.Combine(root, "old.txt")));
+    }
+
+    // A game package that fails to install leaves the update row and its Update button up, to try again.
+    [AvaloniaFact]
+    public async Task FailedInstallKeepsTheUpdateOffered()
+    {
+        MainWindow window = new(preview: true);
+        window.Show();
+        UpdateManifest manifest = UpdateService.Parse(Feed("{\"version\":\"1.1\",\"exe_sha256\":\"E\",\"zip\":\"RB2_Update_1.1.zip\",\"zip_sha256\":\"A\",\"url\":\"u\"}"), "0.9")!;
+        typeof(MainWindow).GetField("manifest", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, manifest);
+        string file = Path.Combine(root, "RB2_Update_1.1.zip");
+        File.WriteAllText(file, "not a zip");
+        _ = typeof(MainWindow).GetMethod("Install", BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string), typeof(GameUpdate)])!.Invoke(window, [file, manifest.Game]);
+        await Until(() => LauncherTests.Texts(window).Contains("Update not installed"));
+        Assert.Contains("Game update 1.1 is available", LauncherTests.Texts(window));
+        Button update = (Button)typeof(MainWindow).GetField("updateButton", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        Assert.True(update.IsEffectivelyVisible);
+        window.Close();
     }
 
     // A package that fails leaves the game as it was: not a zip, a zip whose delete list turns
