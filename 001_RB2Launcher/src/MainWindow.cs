@@ -313,13 +313,13 @@ public sealed partial class MainWindow : Window
 
         // The page has a fixed size so that the Uniform Viewbox scales every part together and
         // keeps the aspect ratio.
-        Panel page1760 = new() { Width = DesignWidth, Height = DesignHeight };
-        page1760.Children.Add(page);
+        Panel designPanel = new() { Width = DesignWidth, Height = DesignHeight };
+        designPanel.Children.Add(page);
         Viewbox viewbox = new()
         {
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.Both,
-            Child = page1760
+            Child = designPanel
         };
         Grid.SetRow(viewbox, 1);
         root.Children.Add(viewbox);

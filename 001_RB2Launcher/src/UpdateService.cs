@@ -584,8 +584,8 @@ public static class UpdateService
         // The package goes to the temporary folder, which is always writable, unless the caller
         // names another.
         var target = Path.Combine(folder ?? Path.GetTempPath(), game.ZipName);
-        await using (var target_ = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None,
-                                                  1024 * 1024, useAsync: true))
+        await using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None,
+                                                 1024 * 1024, useAsync: true))
         await using (var source = await response.Content.ReadAsStreamAsync())
         {
             var buffer = new byte[1024 * 1024];
@@ -593,7 +593,7 @@ public static class UpdateService
             int n;
             while ((n = await source.ReadAsync(buffer)) > 0)
             {
-                await target_.WriteAsync(buffer.AsMemory(0, n));
+                await output.WriteAsync(buffer.AsMemory(0, n));
                 done += n;
                 if (done > MaxPackageBytes)
                     throw new InvalidDataException("The download is larger than expected.");
