@@ -1659,8 +1659,8 @@ public sealed partial class MainWindow : Window
                             // item 0.
                             while (targetRow >= 0 && targetRow < navigationRows.Count)
                             {
-                                Control[] targetRows = navigationRows[targetRow];
-                                Control target = targetRows[Math.Min(column, targetRows.Length - 1)];
+                                Control[] targetItems = navigationRows[targetRow];
+                                Control target = targetItems[Math.Min(column, targetItems.Length - 1)];
                                 if (target.IsEffectivelyVisible && target.IsEffectivelyEnabled)
                                 {
                                     Focus(target);

@@ -140,10 +140,10 @@ public static class SelfTest
             input.SetKey("dpad_down", "VK_C1");
             input.Icons = ButtonIconStyle.PlayStation;
             input.Save();
-            byte[] innocent = File.ReadAllBytes(input.Path);
+            byte[] bytes = File.ReadAllBytes(input.Path);
             // The first byte has to be the '#' of the header comment; a UTF-8 byte-order mark
             // there would make it fail.
-            Check(innocent.Length > 3 && innocent[0] == '#', "Input.ini has no BOM");
+            Check(bytes.Length > 3 && bytes[0] == '#', "Input.ini has no BOM");
             string text = File.ReadAllText(input.Path);
             // The file's line endings have to be bare "\n", since each checked entry includes one.
             Check(text.Contains("[keyboard]\n") && text.Contains("a=J\n") && text.Contains("x=Space\n")

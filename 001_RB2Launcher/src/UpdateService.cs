@@ -313,7 +313,7 @@ public static class UpdateService
             var exe = g["exe_sha256"]!.GetValue<string>();
             // The pre-selection layout has a flat "zip" at the top; the
             // updates after it keep the same keys inside "packages".
-            var known = (g["full_url"]?.GetValue<string>()) is { Length: > 0 } fullUrl ? fullUrl : null;
+            var fullUrl = g["full_url"]?.GetValue<string>() is { Length: > 0 } url ? url : null;
             var packages = g["packages"] as JsonArray;
             // In the flat layout the "game" object itself acts as the single package, so "zip",
             // "zip_sha256" and "url" are read from it.
@@ -322,7 +322,7 @@ public static class UpdateService
                 : new List<JsonNode> { g };
             // Every listed package's hash, so an installation applied from any
             // of them counts as known.
-            var bases = listed.Select(p => p["zip_sha256"]!.GetValue<string>()).ToList();
+            var knownZips = listed.Select(p => p["zip_sha256"]!.GetValue<string>()).ToList();
             // The first package whose base matches the installed one wins, ignoring case. A
             // package without "base" matches FirstBase.
             var found = listed.FirstOrDefault(p => PackageBase(p)
@@ -333,11 +333,11 @@ public static class UpdateService
                 // and its download link is full_url or, failing that, the release page.
                 // NeedsFullDownload makes DownloadPackageAsync and ApplyGamePackageAsync refuse
                 // it.
-                game = new GameUpdate(version, exe, "", "", known ?? FullGamePage,
+                game = new GameUpdate(version, exe, "", "", fullUrl ?? FullGamePage,
                     Array.Empty<string>(), Array.Empty<ConfigLine>())
                 {
                     Base = installedBase, NeedsFullDownload = true,
-                    FullUrl = known, KnownZips = bases,
+                    FullUrl = fullUrl, KnownZips = knownZips,
                 };
             }
             else
@@ -354,7 +354,7 @@ public static class UpdateService
                         n!["key"]!.GetValue<string>(),
                         n!["value"]!.GetValue<string>())).ToList() ?? new List<ConfigLine>())
                 {
-                    Base = PackageBase(found), FullUrl = known, KnownZips = bases,
+                    Base = PackageBase(found), FullUrl = fullUrl, KnownZips = knownZips,
                 };
             }
         }
@@ -494,12 +494,12 @@ public static class UpdateService
         var beneath = Environment.NewLine + Environment.NewLine;
         switch (error)
         {
-            case UnauthorizedAccessException off:
+            case UnauthorizedAccessException denied:
                 return $"Windows did not let the launcher write into the game folder. This happens "
                      + $"in protected folders (Program Files, or Documents / Desktop with Windows "
                      + $"Security's controlled folder access) or when an antivirus blocks it. Move "
                      + $"the game to a folder such as C:\\Games, or allow the launcher in Windows "
-                     + $"Security.{beneath}({off.Message})";
+                     + $"Security.{beneath}({denied.Message})";
             // These are the Win32 disk-full and handle-disk-full codes carried in HResult.
             case IOException io when io.HResult is unchecked((int)0x80070070) or unchecked((int)0x80070027):
                 return $"There is not enough free disk space. The update needs about 1.5 GB free "
