@@ -3,7 +3,7 @@ namespace RB2ModCore;
 /// <summary>A replacement unit: its files and the game's pack keys it covers.</summary>
 public sealed record ReplaceUnit(
     string Name,
-    List<(string Rel, string Text)> Files,
+    List<(string File, string Target)> Files,
     List<string> Keys)
 {
     /// <summary>
