@@ -278,17 +278,17 @@ public static class ModActions
 
 			// The manifest lists the folder too.
 			var manifest = Path.Combine(work, "rb2mod.json");
-			var root2 = JsonNode.Parse(File.ReadAllText(manifest), null,
+			var json = JsonNode.Parse(File.ReadAllText(manifest), null,
 				Rb2ModFile.Lenient) as JsonObject
 				?? throw new InvalidDataException("rb2mod.json is not an object.");
-			var packages = root2["packages"] as JsonArray ?? new JsonArray();
+			var packages = json["packages"] as JsonArray ?? new JsonArray();
 			foreach (var pack in packages.OfType<JsonObject>())
 				if (Rb2ModFile.Text(pack["folder"]) == folder)
 				{
 					pack["folder"] = newFolder;
 					pack["id"] = to;
 				}
-			File.WriteAllText(manifest, root2.ToJsonString(new()
+			File.WriteAllText(manifest, json.ToJsonString(new()
 			{ WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }),
 				new UTF8Encoding(false));
 
@@ -360,7 +360,7 @@ public static class ModActions
 		// Ids from the character's own id up move, and all ids of 100 or more; each moved id is
 		// recorded in map so later passes rename just what moved. Example: from 120 to 305, id 121
 		// becomes 306 and 12 stays 12; from 50 to 101, id 50 becomes 101.
-		int map_(int id) => id < Math.Min(from, 100) ? id : map[id] = id + to - from;
+		int MapId(int id) => id < Math.Min(from, 100) ? id : map[id] = id + to - from;
 
 		// Presentation ids move by the same amount, when they stay in range.
 		var delta = to - from;
@@ -369,11 +369,11 @@ public static class ModActions
 		var character = Path.Combine(folder, "character.json");
 		var json = JsonNode.Parse(File.ReadAllText(character), null, Rb2ModFile.Lenient)
 			as JsonObject ?? throw new InvalidDataException("character.json is not an object");
-		json["id"] = map_(from);
+		json["id"] = MapId(from);
 		foreach (var form in (json["forms"] as JsonArray ?? []).OfType<JsonObject>())
 		{
 			if (Rb2ModFile.Int(form["id"]) is { } id)
-				form["id"] = map_(id);
+				form["id"] = MapId(id);
 			// A presentation id of 100 or more follows the character, as long
 			// as it lands between 101 and 255.
 			if (Rb2ModFile.Int(form["presentation_id"]) is { } cue and >= 100)
@@ -419,10 +419,10 @@ public static class ModActions
 		foreach (var loadout in Directory.EnumerateFiles(folder, "loadout_preset.json",
 			SearchOption.AllDirectories))
 		{
-			var text_ = File.ReadAllText(loadout);
-			text_ = Regex.Replace(text_, @"_(\d{3})(?=[._])",
+			var presetText = File.ReadAllText(loadout);
+			presetText = Regex.Replace(presetText, @"_(\d{3})(?=[._])",
 				m => Moved(map, m, "_", ""));
-			File.WriteAllText(loadout, text_, new UTF8Encoding(false));
+			File.WriteAllText(loadout, presetText, new UTF8Encoding(false));
 		}
 
 		// Names on the files themselves. Everything moves into a scratch
@@ -472,9 +472,9 @@ public static class ModActions
 			// Skill_12103.txt with form 121 moved to 306 becomes Skill_30603.txt.
 			if (skill.Success
 				&& int.Parse(skill.Groups[1].Value,
-					CultureInfo.InvariantCulture) is var chip
-				&& map.TryGetValue(chip / 100, out var moved_))
-				name = $"Skill_{moved_ * 100 + chip % 100}.txt";
+					CultureInfo.InvariantCulture) is var number
+				&& map.TryGetValue(number / 100, out var moved))
+				name = $"Skill_{moved * 100 + number % 100}.txt";
 			return name;
 		}
 	}
