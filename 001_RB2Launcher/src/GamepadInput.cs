@@ -69,20 +69,20 @@ public sealed partial class GamepadInput {
             any = true;
             // Bits 0x0400 and 0x0800 are cleared from the incoming buttons so that only the analog
             // triggers can set them.
-            raw |= (ushort)(buttons & ~(ushort)0x0C00);      // the trigger bits come only from the triggers themselves
+            raw |= (ushort)(buttons & ~(LeftTriggerBit | RightTriggerBit));      // the trigger bits come only from the triggers themselves
             // Values from 0 to 30 out of 255 are treated as released.
             if (leftTrigger > 30) raw |= LeftTriggerBit;      // small dead zone against trigger drift
             if (rightTrigger > 30) raw |= RightTriggerBit;
             if ((buttons & 0x0100) != 0) held.Add(GamepadCommand.TabLeft);
             if ((buttons & 0x0200) != 0) held.Add(GamepadCommand.TabRight);
-            if ((buttons & 0x0001) != 0 || thumbLY > StickThreshold) held.Add(GamepadCommand.Up);
-            if ((buttons & 0x0002) != 0 || thumbLY < -StickThreshold) held.Add(GamepadCommand.Down);
-            if ((buttons & 0x0004) != 0 || thumbLX < -StickThreshold) held.Add(GamepadCommand.Left);
-            if ((buttons & 0x0008) != 0 || thumbLX > StickThreshold) held.Add(GamepadCommand.Right);
-            if ((buttons & 0x1000) != 0) held.Add(GamepadCommand.Accept);
-            if ((buttons & 0x2000) != 0) held.Add(GamepadCommand.Back);      // B/Circle
+            if ((buttons & DpadUp) != 0 || thumbLY > StickThreshold) held.Add(GamepadCommand.Up);
+            if ((buttons & DpadDown) != 0 || thumbLY < -StickThreshold) held.Add(GamepadCommand.Down);
+            if ((buttons & DpadLeft) != 0 || thumbLX < -StickThreshold) held.Add(GamepadCommand.Left);
+            if ((buttons & DpadRight) != 0 || thumbLX > StickThreshold) held.Add(GamepadCommand.Right);
+            if ((buttons & AButton) != 0) held.Add(GamepadCommand.Accept);
+            if ((buttons & BButton) != 0) held.Add(GamepadCommand.Back);      // B/Circle
             if ((buttons & StartButton) != 0) held.Add(GamepadCommand.Start);
-            if ((buttons & (YButton | 0x0020)) != 0) held.Add(GamepadCommand.Info);     // Y/Triangle and View/Share
+            if ((buttons & (YButton | BackButton)) != 0) held.Add(GamepadCommand.Info);     // Y/Triangle and View/Share
         }
         // Every XInput slot is read before the PlayStation pad, so both sources OR into the same
         // raw bits and held set, and a press on any pad counts once.
@@ -125,7 +125,7 @@ public sealed partial class GamepadInput {
             // The first poll on which a command is held fires it at once and starts both timers.
             if (!heldSince.TryGetValue(command, out DateTime first)) {
                 heldSince[command] = now; lastFired[command] = now; fired.Add(command);
-            } else if ((int)command <= 3 && now - first >= InitialRepeat && now - lastFired[command] >= Repeat) {
+            } else if (command <= GamepadCommand.Right && now - first >= InitialRepeat && now - lastFired[command] >= Repeat) {
                 lastFired[command] = now; fired.Add(command);
             }
         }
