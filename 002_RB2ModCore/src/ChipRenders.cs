@@ -86,9 +86,9 @@ public static class ChipRenders
 
         // Which renders were moved away this time; their manifest rows are dropped further down.
         var moved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var group in stale)
+        foreach (var render in stale)
         {
-            string name = Path.GetFileNameWithoutExtension(group.File);
+            string name = Path.GetFileNameWithoutExtension(render.File);
             // Local time is used for the stamp, e.g. chara_chips_12_20240102_030405.png.
             string target = Path.Combine(removed, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
             // Both names take a fresh DateTime.Now, so a suffixed name may carry a later second
@@ -97,11 +97,11 @@ public static class ChipRenders
                 target = Path.Combine(removed, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}_{n}.png");
             try
             {
-                File.Move(group.File, target);
+                File.Move(render.File, target);
                 // The name is recorded without its extension, matching the first tab-separated
                 // field of the manifest rows that are dropped below.
                 moved.Add(name);
-                moves.Add($"{Path.GetFileName(group.File)}: {group.Reason}");
+                moves.Add($"{Path.GetFileName(render.File)}: {render.Reason}");
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
