@@ -27,7 +27,7 @@ public static class IdOrganizer
         // Every ID 0..100 is reserved first, so a mod form in that range always clashes and gets
         // moved.
         var placed = new Dictionary<int, string>();
-        for (int id = 0; id <= 100; id++) placed[id] = "Raging Blast 2's own characters";
+        for (int id = 0; id <= CharacterIds.GameCharacters; id++) placed[id] = "Raging Blast 2's own characters";
 
         var characters = new List<(InstalledMod mod, PackageInfo package)>();
         foreach (var (mod, package) in CharacterIds.Characters(library))
@@ -98,7 +98,7 @@ public static class IdOrganizer
                 continue;
             }
             Own(mod, package, package.Id);
-            if (package.Forms.Max(f => f.Id) > 255)
+            if (package.Forms.Max(f => f.Id) > CharacterIds.LastByte)
                 overflows.Add((mod, package));
         }
 
@@ -118,7 +118,7 @@ public static class IdOrganizer
             foreach (var form in package.Forms)
                 placed.Remove(form.Id);
             int first = CharacterIds.FreeStart(TakenRanges(), package);
-            if (CharacterIds.Shifted(package, first).Max() <= 255)
+            if (CharacterIds.Shifted(package, first).Max() <= CharacterIds.LastByte)
             {
                 moves.Add(new IdMove(mod, package, first,
                     "past 255: no other character could transform into it"));
@@ -135,7 +135,7 @@ public static class IdOrganizer
         // Forms are checked in ID order, so the reported reason names the lowest clashing ID.
         foreach (var form in package.Forms.OrderBy(f => f.Id))
         {
-            if (form.Id <= 100)
+            if (form.Id <= CharacterIds.GameCharacters)
                 return $"ID {form.Id} is one of Raging Blast 2's own (0..100)";
             if (placed.TryGetValue(form.Id, out string? who))
                 return $"ID {form.Id} is also used by {who}";

@@ -381,7 +381,7 @@ public static class ModActions
 				// A shifted cue outside 101 to 255 is left as it was and is not added to
 				// presentation, so its file names keep the old number too.
 				var target = cue + delta;
-				if (target >= 101 && target <= 255)
+				if (target >= CharacterIds.FirstAddOn && target <= CharacterIds.LastByte)
 				{
 					presentation[cue] = cue + delta;
 					form["presentation_id"] = cue + delta;

@@ -78,7 +78,7 @@ public static class ModDownloads
             // before anything is written: e.g. three 3 GB entries stop at the third one, with the
             // first two already extracted.
             size += entry.Size;
-            if (size > 8L * 1024 * 1024 * 1024)
+            if (size > Rb2ModFile.MaxTotalBytes)
                 throw new InvalidDataException("The download is larger than 8 GB.");
 
             // Entry names come from the archive, so characters the file system rejects become '_';

@@ -242,9 +242,9 @@ public static class ReplaceMods
             string target = Path.GetFullPath(Path.Combine(folder, key));
             if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
             total += entry.Size;
-            // Counts declared sizes of kept entries only; 8L << 30 is 8 GiB, and files already
+            // Counts declared sizes of kept entries only; MaxTotalBytes is 8 GiB, and files already
             // written stay when it throws.
-            if (total > 8L << 30) throw new InvalidDataException("The download is larger than 8 GB.");
+            if (total > Rb2ModFile.MaxTotalBytes) throw new InvalidDataException("The download is larger than 8 GB.");
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             using var input = entry.OpenEntryStream();
             using var output = File.Create(target);
