@@ -89,7 +89,7 @@ public static class ModDownloads
             // files extracted in this call are checked, so a file already in the folder is
             // overwritten.
             for (var i = 2; extracted.Contains(path, StringComparer.OrdinalIgnoreCase); i++)
-                path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)}_{i}{".rb2mod"}");
+                path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)}_{i}.rb2mod");
 
             using var input = entry.OpenEntryStream();
             using var output = File.Create(path);
