@@ -545,7 +545,7 @@ public sealed partial class MainWindow : Window
                 [
                     new GradientStop(Color.FromArgb(255, 187, 40, 32), 0),
                     new GradientStop(Color.FromArgb(255, 244, 77, 42), 0.55),
-                    new GradientStop(Color.FromArgb(255, 255, 126, 61), 1)
+                    new GradientStop(App.AccentHot, 1)
                 ]
             }
         };
