@@ -88,7 +88,7 @@ public sealed class ModLibrary
                 Replacement = replacement,
                 Info = new ModInfo(replacement.Path, replacement.Name, "", "", "", "",
                     [new PackageInfo("replace", replacement.Name, -1, replacement.Name, false, [])],
-                    ReplaceMods.Preview(game, replacement.Name) is { } image ? System.IO.File.ReadAllBytes(image) : null),
+                    ReplaceMods.Preview(game, replacement.Name) is { } image ? File.ReadAllBytes(image) : null),
             });
 
         // The stock roster goes into its own list, so it never mixes with the mods the user
@@ -110,16 +110,16 @@ public sealed class ModLibrary
         if (!Directory.Exists(root)) yield break;
         foreach (var folder in Directory.EnumerateDirectories(root).Order(StringComparer.OrdinalIgnoreCase))
         {
-            var name = System.IO.Path.GetFileName(folder);
+            var name = Path.GetFileName(folder);
             // Only folders named like "NNN_Name" count: at least four characters, starting with a
             // digit. Names like "1ab_x" are skipped unless their character.json gives the id.
             if (name.Length < 4 || !char.IsAsciiDigit(name[0])) continue;
-            var json = System.IO.Path.Combine(folder, "character.json");
+            var json = Path.Combine(folder, "character.json");
 
             if (!File.Exists(json))
             {
                 /* No character.json: a tool's output, read from its mod.toml. */
-                var toml = System.IO.Path.Combine(folder, "mod.toml");
+                var toml = Path.Combine(folder, "mod.toml");
                 // Without character.json the folder is listed only if it has a mod.toml and its
                 // first three characters parse as a number.
                 if (!File.Exists(toml) || !int.TryParse(name[..3], out var folderId)) continue;
@@ -131,11 +131,11 @@ public sealed class ModLibrary
                 var id = requested.Success ? int.Parse(requested.Groups[1].Value) : folderId;
                 var forms = new List<FormInfo> { new(id, title.Success ? title.Groups[1].Value : name, -1, []) };
 
-                var formsFolder = System.IO.Path.Combine(folder, "Forms");
+                var formsFolder = Path.Combine(folder, "Forms");
                 if (Directory.Exists(formsFolder))
                     foreach (var formFolder in Directory.EnumerateDirectories(formsFolder).Order(StringComparer.OrdinalIgnoreCase))
                     {
-                        var formId = System.IO.Path.GetFileName(formFolder);
+                        var formId = Path.GetFileName(formFolder);
                         // Sub-folders of Forms add forms by their three-digit prefix; one that
                         // repeats the character's own id is skipped, since forms[0] already stands
                         // for it.

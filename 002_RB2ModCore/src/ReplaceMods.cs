@@ -372,7 +372,7 @@ public static class ReplaceMods
         if (pieces.Count == 0 || pieces.All(p => p.kind == 'X')) return false;
         // Only a mod whose every file is PS3 gets the PS3 manifest.
         if (!pieces.All(p => p.kind == 'P' || (p.kind is null && IsPs3Name(p.name)))) return false;
-        string id = System.Text.RegularExpressions.Regex.Replace(
+        string id = Regex.Replace(
             name.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         string toml = string.Join("\n",
             ManifestHeader,
