@@ -59,7 +59,7 @@ public static class IdOrganizer
             .ThenBy(c => Path.GetFileName(c.mod.Path), StringComparer.OrdinalIgnoreCase)];
 
         // A fresh snapshot each call, since placed grows as mods are owned.
-        HashSet<int> TakenRanges() => [.. placed.Keys];
+        HashSet<int> TakenIds() => [.. placed.Keys];
 
         void Own(InstalledMod mod, PackageInfo package, int start)
         {
@@ -75,7 +75,7 @@ public static class IdOrganizer
             // are filled first.
             foreach (var (mod, package) in characters.OrderBy(c => c.package.Forms.Min(f => f.Id)))
             {
-                int first = CharacterIds.FreeStart(TakenRanges(), package);
+                int first = CharacterIds.FreeStart(TakenIds(), package);
                 if (first != package.Id)
                     moves.Add(new IdMove(mod, package, first,
                         Clash(package, placed) ?? (first < package.Id ? "closes the gap below it" : "its IDs are taken")));
@@ -104,7 +104,7 @@ public static class IdOrganizer
 
         foreach (var (mod, package, reason) in clashes)
         {
-            int first = CharacterIds.FreeStart(TakenRanges(), package);
+            int first = CharacterIds.FreeStart(TakenIds(), package);
             moves.Add(new IdMove(mod, package, first, reason));
             Own(mod, package, first);
         }
@@ -117,7 +117,7 @@ public static class IdOrganizer
             // band.
             foreach (var form in package.Forms)
                 placed.Remove(form.Id);
-            int first = CharacterIds.FreeStart(TakenRanges(), package);
+            int first = CharacterIds.FreeStart(TakenIds(), package);
             if (CharacterIds.Shifted(package, first).Max() <= CharacterIds.LastByte)
             {
                 moves.Add(new IdMove(mod, package, first,
