@@ -110,10 +110,10 @@ public sealed partial class MainWindow : Window {
 				catch (IOException) { }
 		}
 		// What an update takes the place of goes to Mods\Removed once the new files are in.
-		var game0 = game;
+		var currentGame = game;
 		if (installed.Count > 0 && replacing is not null)
 			foreach (var old in replacing.Where(m => File.Exists(m.Path) && !installed.Contains(m.Path, StringComparer.OrdinalIgnoreCase)))
-				await RunBusy($"Removing {old.Name}…", () => ModActions.Remove(game0, old));
+				await RunBusy($"Removing {old.Name}…", () => ModActions.Remove(currentGame, old));
 		if (installed.Count == 0) return 0;
 		Refresh();
 		selected = library?.Mods.FirstOrDefault(m => string.Equals(m.Path, installed[^1], StringComparison.OrdinalIgnoreCase)) ?? selected;
@@ -132,15 +132,15 @@ public sealed partial class MainWindow : Window {
 		if (!await ShowDialog("Remove Mod", warning, "Remove", Icons.Trash, danger: true)) return;
 		// The lambda runs on a worker thread, so it takes a copy of the game field rather than
 		// reading the field, which could change while the work is running.
-		var game0 = game;
+		var currentGame = game;
 		// Removing a replacement mod while the game runs is refused, while a package mod is
 		// removed through ModActions with no such check here. The throw lands in RunBusy's
 		// InvalidOperationException handler and shows up as a message.
 		var movedTo = await RunBusy("Removing…", () => mod.Replacement is null
-			? ModActions.Remove(game0, mod)
-			: (game0.GameRunning()
+			? ModActions.Remove(currentGame, mod)
+			: (currentGame.GameRunning()
 				? throw new InvalidOperationException("Close the game first: it is using the mods.")
-				: ReplaceMods.Remove(game0, mod.Replacement)));
+				: ReplaceMods.Remove(currentGame, mod.Replacement)));
 		// The selection is cleared before Refresh so the view does not keep pointing at a mod that
 		// is no longer in the library.
 		if (ReferenceEquals(selected, mod)) selected = null;

@@ -105,7 +105,7 @@ public sealed partial class MainWindow
         var off = picker.off = turnOff.IsChecked == true ? installed.Where(picker.IsClashing).ToList() : new List<ReplaceMod>();
         // The field is copied before the background call so the install keeps using this game even
         // if the field changes while it runs.
-        picker.game0 = game;
+        picker.game = game;
         // A null result means the install didn't finish, so no sources, previews or status are
         // recorded.
         if (await RunBusy("Installing…", picker.Install) is null) return 0;
@@ -124,8 +124,8 @@ public sealed partial class MainWindow
                 // rest from getting their source and preview.
                 try
                 {
-                    ModDownloads.Record(picker.game0, unit.Name, unit.Name, src.Mod, src.File, "replace");
-                    if (preview is not null) ReplaceMods.SavePreview(picker.game0, unit.Name, preview);
+                    ModDownloads.Record(picker.game, unit.Name, unit.Name, src.Mod, src.File, "replace");
+                    if (preview is not null) ReplaceMods.SavePreview(picker.game, unit.Name, preview);
                 }
                 catch (IOException) { }
             }
@@ -151,7 +151,7 @@ public sealed partial class MainWindow
     {
         if (game is null) return;
         // Copied for the background call, like in the install.
-        var state = new EnableState { mod = mod, game0 = game, enabled = enabled };
+        var state = new EnableState { mod = mod, game = game, enabled = enabled };
         string? path = await RunBusy(enabled ? "Turning on…" : "Turning off…", state.Apply);
         // Refreshes even on failure so the cards show what's actually on disk.
         Refresh();

@@ -257,18 +257,18 @@ public sealed partial class MainWindow
     sealed class EnableState
     {
         public InstalledMod mod;
-        public GameInstall game0;
+        public GameInstall game;
         public bool enabled;
 
         internal string Apply()
         {
             // Only replacement mods check whether the game is running; mod packs go straight to
             // ModActions.
-            if (mod.Replacement == null) return ModActions.SetEnabled(game0, mod, enabled);
+            if (mod.Replacement == null) return ModActions.SetEnabled(game, mod, enabled);
 
-            if (game0.GameRunning())
+            if (game.GameRunning())
                 throw new InvalidOperationException("Close the game first: it is using the mods.");
-            return ReplaceMods.SetEnabled(game0, mod.Replacement, enabled);
+            return ReplaceMods.SetEnabled(game, mod.Replacement, enabled);
         }
 
         public string path;
@@ -290,7 +290,7 @@ public sealed partial class MainWindow
         public ReplaceScan scan;
         public HashSet<string> keysChosen;
         public List<ReplaceUnit> units;
-        public GameInstall game0;
+        public GameInstall game;
         public List<ReplaceMod> off;
 
         internal bool IsNotReplaced(ReplaceMod m) =>
@@ -337,11 +337,11 @@ public sealed partial class MainWindow
         // the game has to be off its feet first: it is reading these files
         internal List<string> Install()
         {
-            if (game0.GameRunning())
+            if (game.GameRunning())
                 throw new InvalidOperationException("Close the game first: it is using the mods.");
             // Clashing mods are switched off before anything is installed, so no two enabled mods
             // share a file at any point.
-            foreach (var mod in off) ReplaceMods.SetEnabled(game0, mod, false);
+            foreach (var mod in off) ReplaceMods.SetEnabled(game, mod, false);
 
             var names = units.Select(InstallUnit).ToList();
 
@@ -349,14 +349,14 @@ public sealed partial class MainWindow
             if (replacing != null)
                 foreach (var was in replacing)
                     if (!units.Any(u => u.Name.Equals(was, StringComparison.OrdinalIgnoreCase)))
-                        if (ReplaceMods.Installed(game0).FirstOrDefault(m =>
+                        if (ReplaceMods.Installed(game).FirstOrDefault(m =>
                             m.Name.Equals(was, StringComparison.OrdinalIgnoreCase))
                             is ReplaceMod old)
-                            ReplaceMods.Remove(game0, old);
+                            ReplaceMods.Remove(game, old);
             return names;
         }
 
-        internal string InstallUnit(ReplaceUnit u) => ReplaceMods.Install(game0, u);
+        internal string InstallUnit(ReplaceUnit u) => ReplaceMods.Install(game, u);
 
         internal bool IsFirstUnit(InstalledMod m) =>
             m.Source == ModSource.Replace && m.Name.Equals(units[0].Name, StringComparison.OrdinalIgnoreCase);
