@@ -152,7 +152,7 @@ namespace RB2ModManager
             panel.Children.Add(new TextBlock { Text = $"{package.Name} uses {(forms == 1 ? $"ID {package.Id}" : $"IDs {CharacterIds.Span(package)} ({forms} forms)")}. Pick its new first ID:", TextWrapping = TextWrapping.Wrap, FontSize = 14, MaxWidth = 560 });
             panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { box, SmallButton($"First free: {suggestion}", Icons.Check, change.UseSuggestion) } });
             panel.Children.Add(check);
-            var zj = panel.Children; { var zvl = new TextBlock { Text = "Its forms, Character Select pictures and transformations move with it. The old file is kept in Mods\\Removed.", FontSize = 12 }; zvl.Opacity = .6; zvl.TextWrapping = TextWrapping.Wrap; zvl.MaxWidth = 560; zj.Add(zvl); }
+            panel.Children.Add(new TextBlock { Text = "Its forms, Character Select pictures and transformations move with it. The old file is kept in Mods\\Removed.", FontSize = 12, Opacity = .6, TextWrapping = TextWrapping.Wrap, MaxWidth = 560 });
             change.Check();
             Dispatcher.UIThread.Post(change.FocusBox, DispatcherPriority.Input);
             // The text is parsed again after confirming, and a value that fails parsing ends the

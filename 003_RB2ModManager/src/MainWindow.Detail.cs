@@ -548,7 +548,7 @@ public sealed partial class MainWindow : Window
         {
             // Confirmed here, once, and not again per package: the count has to match
             // what is at stake.
-            await InstallFiles([.. packages]);
+            await InstallFiles(packages);
         }
 
         // Anything that is neither a folder nor a package, archives included, goes in under a

@@ -37,7 +37,6 @@ public sealed partial class MainWindow : Window
             (file.Version.Length > 0 ? $"  ·  v{file.Version}" : ""),
             11.5, MutedBrush));
 
-        string note;
         bool installBtn = false;
         // Files flagged by the virus check never get an Install button, whatever they contain.
         if (!file.Clean)
@@ -79,8 +78,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            note = "Not a .rb2mod.";
-            text.Children.Add(Text(note, 11.5, MutedBrush));
+            text.Children.Add(Text("Not a .rb2mod.", 11.5, MutedBrush));
         }
         if (file.Description.Length > 0)
             text.Children.Add(new TextBlock { Text = file.Description, FontSize = 11.5, Opacity = 0.7, TextWrapping = TextWrapping.Wrap });
@@ -100,12 +98,11 @@ public sealed partial class MainWindow : Window
             row.Children.Add(install);
         }
 
-        Border card = new()
+        return new Border
         {
             Child = row, Padding = new Thickness(10, 8), CornerRadius = new CornerRadius(8),
             Background = new SolidColorBrush(Color.FromArgb(120, 0, 0, 0))
         };
-        return card;
     }
 
     private List<string>? InsideCache(GbFile file) => inside.GetValueOrDefault(file.Id);

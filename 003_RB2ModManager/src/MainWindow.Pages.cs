@@ -431,9 +431,8 @@ public sealed partial class MainWindow : Window
             if (browseSelected != null && browseProfile?.Mod.Id != browseSelected.Id)
                 SelectBrowse(browseSelected);
             // Files per mod
-            foreach (KeyValuePair<int, List<GbFile>> fetched in await banana.Files(mods.Select(m => m.Id), cancel.Token))
+            foreach ((int id, List<GbFile> files) in await banana.Files(mods.Select(m => m.Id), cancel.Token))
             {
-                (int id, List<GbFile> files) = fetched;
                 browseFiles[id] = files;
             }
             // Which .rb2mod packs and replacement assets each mod's files hold,
