@@ -212,7 +212,7 @@ public static class Cli
         }
     }
 
-    static async System.Threading.Tasks.Task<int> GameBanana(string[] args)
+    static async Task<int> GameBanana(string[] args)
     {
         var client = new GameBananaClient();
         try

@@ -392,8 +392,8 @@ public sealed partial class MainWindow : Window {
 	/// <summary>An icon, drawn with one brush.</summary>
 	private static Avalonia.Controls.Shapes.Path IconPath(Geometry geometry, double size, IBrush? brush) => new() {
 		Data = geometry, Width = size, Height = size, Stretch = Stretch.Uniform,
-		Stroke = brush, StrokeThickness = 1.6, StrokeLineCap = Avalonia.Media.PenLineCap.Round,
-		StrokeJoin = Avalonia.Media.PenLineJoin.Round, VerticalAlignment = VerticalAlignment.Center
+		Stroke = brush, StrokeThickness = 1.6, StrokeLineCap = PenLineCap.Round,
+		StrokeJoin = PenLineJoin.Round, VerticalAlignment = VerticalAlignment.Center
 	};
 
 	/// <summary>An icon next to a button's text.</summary>

@@ -13,7 +13,7 @@ namespace RB2ModManager
     {
         private sealed class ReplaceBoxToggle
         {
-            public Avalonia.Controls.CheckBox box;
+            public CheckBox box;
             public UnitRow row;
 
             internal void OnCheckedChanged(object? b, RoutedEventArgs c)
@@ -38,8 +38,8 @@ namespace RB2ModManager
             /// Compared by reference so the row's own box is never counted as an overlap with
             /// itself.
             /// </summary>
-            internal bool Overlaps((ReplaceUnit, Avalonia.Controls.CheckBox) b) =>
-                (object)b.Item2 != (object)box && b.Item1.Keys.Intersect(row.unit.Keys).Any();
+            internal bool Overlaps((ReplaceUnit, CheckBox) b) =>
+                b.Item2 != box && b.Item1.Keys.Intersect(row.unit.Keys).Any();
         }
 
         /// <summary>One part's box in the replacement install dialog.</summary>
@@ -66,7 +66,7 @@ namespace RB2ModManager
 
             public int decodeWidth;
 
-            public Avalonia.Controls.Image image;
+            public Image image;
 
             internal async Task Load()
             {

@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window
         body.Children.Add(new TextBlock
         {
             Text = "Their forms, pictures and transformations move with them. The old files are kept in Mods\\Removed.",
-            FontSize = 12, Opacity = 0.6, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            FontSize = 12, Opacity = 0.6, TextWrapping = TextWrapping.Wrap,
         });
         // Captured before the await so the move runs against the install the plan was made for,
         // even if the game field changes during the dialog.
