@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window {
 		var card = new Border {
 			HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
 			Background = new SolidColorBrush(Color.FromArgb(0xFF, 0x19, 0x09, 0x0E)),
-			BorderBrush = new SolidColorBrush(Color.FromArgb(0x46, 0xF1, 0x54, 0x32)), BorderThickness = new Thickness(0.65),
+			BorderBrush = new SolidColorBrush(App.PanelBorder), BorderThickness = new Thickness(0.65),
 			CornerRadius = new CornerRadius(10), Padding = new Thickness(28, 22), MinWidth = 360,
 			Child = new StackPanel {
 				Spacing = 14,
@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Window {
 		var card = new Border {
 			MinWidth = 560, MaxWidth = 660, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
 			Background = new SolidColorBrush(Color.FromArgb(0xFF, 0x19, 0x09, 0x0E)),
-			BorderBrush = new SolidColorBrush(Color.FromArgb(0x46, 0xF1, 0x54, 0x32)), BorderThickness = new Thickness(0.65),
+			BorderBrush = new SolidColorBrush(App.PanelBorder), BorderThickness = new Thickness(0.65),
 			CornerRadius = new CornerRadius(10), Child = panel
 		};
 		overlay.Children.Clear();

@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
         {
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Width = 460, Background = new SolidColorBrush(Color.FromArgb(255, 25, 9, 14)),
-            BorderBrush = new SolidColorBrush(Color.FromArgb(70, 241, 84, 50)), BorderThickness = new Thickness(0.65),
+            BorderBrush = new SolidColorBrush(App.PanelBorder), BorderThickness = new Thickness(0.65),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(24, 20),
             Child = new StackPanel { Spacing = 12, Children = { heading, bar, detail, button } }
         });

@@ -170,7 +170,7 @@ public sealed partial class MainWindow
             if (parsed == null) { colour = WarningBrush; message = "Type a number."; }
             else if (parsed == package.Id) { colour = MutedBrush; message = "That is its ID now."; }
             // below 101 would overwrite the game's own characters
-            else if (shifted.Min() < 101)
+            else if (shifted.Min() < CharacterIds.FirstAddOn)
             {
                 colour = ErrorBrush;
                 message = "0..100 are Raging Blast 2's own characters: use 101 or more.";
@@ -195,7 +195,7 @@ public sealed partial class MainWindow
                     ok = true;
                     // IDs past 255 are still allowed, so the button stays enabled, but the colour
                     // changes to a warning.
-                    if (shifted.Max() <= 255) { colour = SuccessBrush; message = moved + " free."; }
+                    if (shifted.Max() <= CharacterIds.LastByte) { colour = SuccessBrush; message = moved + " free."; }
                     else { colour = WarningBrush; message = moved + " free, but past 255: no other character can transform into it."; }
                 }
             }
