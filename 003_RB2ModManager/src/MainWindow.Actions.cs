@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window {
 		foreach (var file in files) {
 			try {
 				var info = Rb2ModFile.Read(file);
-				states.Add(new InstallState { @file = file, info = info, steps = ModActions.Plan(library, info, replacing), window = this });
+				states.Add(new InstallState { file = file, info = info, steps = ModActions.Plan(library, info, replacing), window = this });
 			} catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or JsonException) {
 				problems.Add($"{Path.GetFileName(file)}: {ex.Message}");
 			}
@@ -364,7 +364,7 @@ public sealed partial class MainWindow : Window {
 			case "browse-all": browseOther.IsChecked = true; ShowPage("browse"); return Task.Delay(9000); // the same mods plus the ones for other games
 			case "organize": ShowPage("ids"); OrganizeClicked(); break;
 			case "install": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Package && m.Error is null) is { } loose) InstallFiles([loose.Path], null, null); break;
-			case "change": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Package && m.Packages.Any(p => p.Kind == "character" && !p.RetailEdit)) is { } ch) ChangeIdClicked(ch, ch.Packages.First(p => p.Kind == "character" && !p.RetailEdit)); break;
+			case "change": if (library?.Mods.FirstOrDefault(m => m.Source == ModSource.Package && m.Packages.Any(p => p.Kind == "character" && !p.RetailEdit)) is { } mod) ChangeIdClicked(mod, mod.Packages.First(p => p.Kind == "character" && !p.RetailEdit)); break;
 		}
 		return Task.CompletedTask;
 	}

@@ -28,8 +28,8 @@ public sealed partial class MainWindow
     // Unless "show other" is ticked, mods whose files have been read and hold
     // nothing installable, and which aren't marked as replacements, are left out.
     List<GbMod> cards = browseMods.Where(m => showOther
-      || !browseRb2.TryGetValue(m.Id, out List<string> blocks)
-      || blocks.Count > 0
+      || !browseRb2.TryGetValue(m.Id, out List<string> rb2Mods)
+      || rb2Mods.Count > 0
       || browseReplace.Contains(m.Id)).ToList();
     int card = 0;
     foreach (GbMod mod in cards)
@@ -141,9 +141,9 @@ public sealed partial class MainWindow
 
     // A mod whose files have been read and hold nothing installable, and which
     // isn't a replacement, is dimmed; the badge says what opening it would be.
-    bool settled = browseRb2.TryGetValue(mod.Id, out List<string> blocks) && blocks.Count == 0 && !browseReplace.Contains(mod.Id);
+    bool nothingToInstall = browseRb2.TryGetValue(mod.Id, out List<string> rb2Mods) && rb2Mods.Count == 0 && !browseReplace.Contains(mod.Id);
 
-    StackPanel info = new() { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Opacity = settled ? 0.55 : 1 };
+    StackPanel info = new() { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Opacity = nothingToInstall ? 0.55 : 1 };
     StackPanel nameLine = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
     nameLine.Children.Add(new TextBlock
     {
@@ -158,11 +158,11 @@ public sealed partial class MainWindow
     {
       nameLine.Children.Add(Badge("Installed", SuccessBrush));
     }
-    else if (blocks == null)
+    else if (rb2Mods == null)
     {
       nameLine.Children.Add(Badge("Checking…", MutedBrush));
     }
-    else if (blocks.Count > 0)
+    else if (rb2Mods.Count > 0)
     {
       nameLine.Children.Add(Badge("Ready to install", AccentHotBrush));
     }
@@ -234,10 +234,10 @@ public sealed partial class MainWindow
       // waiting on the profile fetch.
       browseFiles[mod.Id] = profile.Files;
     }
-    catch (Exception wired) when (wired is HttpRequestException
-      || wired is TaskCanceledException || wired is InvalidDataException || wired is JsonException)
+    catch (Exception e) when (e is HttpRequestException
+      || e is TaskCanceledException || e is InvalidDataException || e is JsonException)
     {
-      SetStatus("Couldn't read " + mod.Name + " on GameBanana: " + wired.Message, WarningBrush);
+      SetStatus("Couldn't read " + mod.Name + " on GameBanana: " + e.Message, WarningBrush);
       // Files already listed for the mod stay; otherwise the pane says "No files." instead of "Reading…".
       browseFiles.TryAdd(mod.Id, []);
     }

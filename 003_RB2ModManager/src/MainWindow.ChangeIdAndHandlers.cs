@@ -16,7 +16,7 @@ namespace RB2ModManager
             public CheckBox box;
             public UnitRow row;
 
-            internal void OnCheckedChanged(object? b, RoutedEventArgs c)
+            internal void OnCheckedChanged(object? sender, RoutedEventArgs e)
             {
                 // The updating flag stops re-entry: unchecking overlapping boxes below raises
                 // their own CheckedChanged, which would otherwise run this handler again for each
@@ -73,14 +73,14 @@ namespace RB2ModManager
                 try
                 {
                     byte[] data = await owner.banana.Image(url);
-                    Bitmap b;
+                    Bitmap bitmap;
                     // A positive decodeWidth decodes a downscaled bitmap; zero or less decodes it
                     // at full size.
-                    using (var stream = new MemoryStream(data)) b = decodeWidth > 0 ? Bitmap.DecodeToWidth(stream, decodeWidth) : new Bitmap(stream);
+                    using (var stream = new MemoryStream(data)) bitmap = decodeWidth > 0 ? Bitmap.DecodeToWidth(stream, decodeWidth) : new Bitmap(stream);
                     // The decoded bitmap is cached by URL. On any failure null is cached for that
                     // URL.
-                    owner.webImages[url] = b;
-                    image.Source = b;
+                    owner.webImages[url] = bitmap;
+                    image.Source = bitmap;
                 }
                 catch (Exception) { owner.webImages[url] = null; }
             }
@@ -92,12 +92,12 @@ namespace RB2ModManager
 
             public List<string> openFiles;
 
-            internal void OnActivated(object? b, EventArgs c)
+            internal void OnActivated(object? sender, EventArgs e)
             {
                 window.CheckRunning();
             }
 
-            internal void OnDrop(object? b, DragEventArgs e)
+            internal void OnDrop(object? sender, DragEventArgs e)
             {
                 var files = DroppedMods(e);
                 // A drop with no usable mod files is ignored.
@@ -111,7 +111,7 @@ namespace RB2ModManager
 
             public WindowHandlers handlers;
 
-            internal async void OnOpened(object? b, EventArgs c)
+            internal async void OnOpened(object? sender, EventArgs e)
             {
                 timer.Start();
                 handlers.window.CheckRunning();
@@ -123,7 +123,7 @@ namespace RB2ModManager
                 if (link != null) handlers.window.OneClickInstall(link);
             }
 
-            internal void OnClosed(object? b, EventArgs c)
+            internal void OnClosed(object? sender, EventArgs e)
             {
                 timer.Stop();
             }

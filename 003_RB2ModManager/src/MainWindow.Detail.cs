@@ -30,9 +30,9 @@ public sealed partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
         });
 
-        if (UpdateFor(mod) is ModUpdate inReport)
+        if (UpdateFor(mod) is ModUpdate update)
         {
-            stack.Children.Add(UpdateBanner(inReport));
+            stack.Children.Add(UpdateBanner(update));
         }
 
         if (mod.Info is { } metadata)

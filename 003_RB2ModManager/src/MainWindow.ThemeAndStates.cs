@@ -59,15 +59,15 @@ public sealed partial class MainWindow : Window
         bool enabled = true, bool danger = false)
     {
         // A danger entry colours both its icon and its text red.
-        var m = new MenuItem
+        var item = new MenuItem
         {
             Header = header,
             Icon = IconPath(icon, 14, danger ? ErrorBrush : MutedBrush),
             IsEnabled = enabled
         };
-        if (danger) m.Foreground = ErrorBrush;
-        m.Click += (_, _) => click();
-        return m;
+        if (danger) item.Foreground = ErrorBrush;
+        item.Click += (_, _) => click();
+        return item;
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ public sealed partial class MainWindow
 {
     sealed class InstallState
     {
-        public string @file;
+        public string file;
         public ModInfo info;
         public List<InstallStep> steps;
         public string installedPath;
@@ -246,7 +246,7 @@ public sealed partial class MainWindow
         /// <summary>
         /// installedPath is filled in by the call itself.
         /// </summary>
-        internal List<string> Install() => ModActions.Install(window.library, @file, steps, out installedPath);
+        internal List<string> Install() => ModActions.Install(window.library, file, steps, out installedPath);
 
         internal bool IsEnabledSameName(InstalledMod m) =>
             m.Source == ModSource.Package && m.Enabled && m.Name == info.Name;
