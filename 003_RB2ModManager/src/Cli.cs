@@ -58,7 +58,7 @@ public static class Cli
                     // Each run is (start, length); a run starting at 40 with length 3 prints as
                     // "40-42", and one of length 1 prints as just "40".
                     Console.WriteLine("Free: " + string.Join(", ", free.Select(
-                        r => r.Item2 == 1 ? $"{r.Item1}" : $"{r.Item1}-{r.Item1 + r.Item2 - 1}")));
+                        r => r.Count == 1 ? $"{r.First}" : $"{r.First}-{r.First + r.Count - 1}")));
                     return 0;
                 case "list":
                     foreach (var installed in library.Mods)
@@ -223,7 +223,7 @@ public static class Cli
                 {
                     // Always page 1 with the first sort option; the optional second argument
                     // filters the results.
-                    var page = await client.Browse(1, GameBananaClient.Sorts[0].Item1,
+                    var page = await client.Browse(1, GameBananaClient.Sorts[0].Key,
                         filter: args.Length > 1 ? args[1] : null);
                     Console.WriteLine(page.Total + " mods");
                     var files = await client.Files(page.Mods.Select(m => m.Id));

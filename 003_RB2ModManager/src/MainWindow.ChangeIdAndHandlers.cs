@@ -27,7 +27,7 @@ namespace RB2ModManager
                 // unit, so two chosen units never claim the same key. Unchecking clears nothing.
                 if (box.IsChecked == true)
                     foreach (var p in row.picker.boxes.Where(Overlaps))
-                        p.Item2.IsChecked = false;
+                        p.box.IsChecked = false;
                 row.picker.updating = false;
                 // Called once after the flag is cleared, so a single click gives one selection
                 // update however many boxes were changed.
