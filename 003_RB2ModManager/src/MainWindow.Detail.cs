@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         buttons.Children.Add(SmallButton("Show in Folder", Icons.Folder, (_, _) => ShowInFolder(mod.Path)));
 
-        // Only Bairro and game-replacing mods get Remove; an Engine folder belongs to the Engine
+        // Only .rb2mod and game-replacing mods get Remove; an Engine folder belongs to the Engine
         // and is changed there.
         switch (mod.Source)
         {
